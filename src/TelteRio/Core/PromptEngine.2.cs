@@ -113,7 +113,7 @@ namespace TelteRio.Core
             var p = new Prompt();
             // Any missing input lands here: stale data, unknown regime, or a non-positive price or
             // ATR.
-            if (i.Stale || i.Regime == RegimeState.Unknown || i.Price <= 0 || i.Atr <= 0)
+            if (i.Stale || i.Regime == RegimeState.Warmup || i.Price <= 0 || i.Atr <= 0)
             {
                 // Gate needs none of the market fields, so a loss or daily-limit sit-out still
                 // shows while the data is stale; DistAtr then stays 0.
@@ -309,7 +309,7 @@ namespace TelteRio.Core
         public static string PlanSide(PromptInput i, PromptConfig c)
         {
             // Same no-data test as EvaluateRaw; null here means no side is offered.
-            if (i.Stale || i.Regime == RegimeState.Unknown || i.Price <= 0 || i.Atr <= 0) return null;
+            if (i.Stale || i.Regime == RegimeState.Warmup || i.Price <= 0 || i.Atr <= 0) return null;
             string turning = TurningSide(i, c);
             if (turning != null)
                 return c.TurningPlan != "resume" ? turning : (turning == "SHORT" ? "LONG" : "SHORT");
@@ -370,7 +370,7 @@ namespace TelteRio.Core
         public static PlanInfo PlanData(PromptInput i, PromptConfig c)
         {
             // No plan while in a position or without live data, so Plan then prints nothing.
-            if (i.PositionQty != 0 || i.Stale || i.Regime == RegimeState.Unknown || i.Price <= 0 || i.Atr <= 0) return null;
+            if (i.PositionQty != 0 || i.Stale || i.Regime == RegimeState.Warmup || i.Price <= 0 || i.Atr <= 0) return null;
             // Respect hard gates: a plan must not contradict the live COOLDOWN / STEP BACK / daily-loss gate.
             if (Gate(i, c) != null || StepBackGate(i, c) != null || CoolDownGate(i) != null) return null;
             return PlanCore(i, c);
@@ -379,7 +379,7 @@ namespace TelteRio.Core
         static PlanInfo PlanCore(PromptInput i, PromptConfig c)
         {
             // PlanCore repeats the data test because Evaluate calls it directly without PlanData.
-            if (i.Stale || i.Regime == RegimeState.Unknown || i.Price <= 0 || i.Atr <= 0) return null;
+            if (i.Stale || i.Regime == RegimeState.Warmup || i.Price <= 0 || i.Atr <= 0) return null;
             bool flat = i.Regime == RegimeState.Flat;
             string turning = TurningSide(i, c);
             bool follow = c.TurningPlan != "resume";

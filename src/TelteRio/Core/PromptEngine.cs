@@ -125,8 +125,6 @@ namespace TelteRio.Core
         public double MinutesSinceTrendEnded = -1;
     }
 
-    public enum PromptKind { FadeEntry, AddEntry, TrendEntry, Held, SittingOut, Overextended, WaitPullback, Pause, Stop, GoodWindow, Counter, AddSample, Reminder, OrangeOpp, YellowOpp, AddOpp, PrevPlan }
-
     public class Prompt
     {
         public PromptKind Kind;

@@ -176,7 +176,7 @@ namespace TelteRio.Core
         {
             // A stale regime yields "UNKNOWN" whatever the state. This mirrors R3, which is also
             // skipped when the regime is stale.
-            if (stale || r == RegimeState.Unknown) return "UNKNOWN";
+            if (stale || r == RegimeState.Warmup) return "UNKNOWN";
             if (r == RegimeState.Flat) return "FLAT";
             return isLong && r == RegimeState.LongsOk ||
                    !isLong && r == RegimeState.ShortsOk ? "WITH" : "AGAINST";
