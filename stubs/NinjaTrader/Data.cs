@@ -87,13 +87,17 @@ namespace NinjaTrader.Data
 			Instrument = instrument; from = fromLocal; to = toLocal;
 		}
 
+		private int Minutes
+		{
+			get { return BarsPeriod == null ? 1 : BarsPeriod.BarsPeriodType == BarsPeriodType.Day ? 1440 : Math.Max(1, BarsPeriod.Value); }
+		}
+
 		// Serves the loaded bars at once, then keeps the request open for played bars.
 		public void Request(Action<BarsRequest, ErrorCode, string> callback)
 		{
-			int minutes = BarsPeriod == null ? 1 : BarsPeriod.BarsPeriodType == BarsPeriodType.Day ? 1440 : Math.Max(1, BarsPeriod.Value);
 			var bars = new Bars();
 			foreach (var b in HostFeed.BarsOf(Instrument).Where(x => x.Key > from && x.Key <= to))
-				bars.Merge(b.Key, b.Value[0], b.Value[1], b.Value[2], b.Value[3], b.Value[4], minutes);
+				bars.Merge(b.Key, b.Value[0], b.Value[1], b.Value[2], b.Value[3], b.Value[4], Minutes);
 			if (barsBack > 0 && bars.Count > barsBack)
 			{
 				bars.Times.RemoveRange(0, bars.Count - barsBack);
@@ -107,8 +111,7 @@ namespace NinjaTrader.Data
 		internal void Played(DateTime close1m, double[] v)
 		{
 			if (Bars == null || close1m <= from || close1m > to) return;
-			int minutes = BarsPeriod == null ? 1 : BarsPeriod.BarsPeriodType == BarsPeriodType.Day ? 1440 : Math.Max(1, BarsPeriod.Value);
-			Bars.Merge(close1m, v[0], v[1], v[2], v[3], v[4], minutes);
+			Bars.Merge(close1m, v[0], v[1], v[2], v[3], v[4], Minutes);
 			var h = Update;
 			if (h != null) h(this, new BarsUpdateEventArgs { MinIndex = Bars.Count - 1, MaxIndex = Bars.Count - 1 });
 		}

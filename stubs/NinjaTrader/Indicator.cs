@@ -3,8 +3,7 @@
  * NinjaScriptPropertyAttribute, ISeries, Series, BrushSeries, IndicatorBase, IndicatorRenderBase
  * and the Indicator class with the factory methods NinjaTrader generates for ADX, ATR and EMA),
  * with only the members this project's files call. Series hold one value per bar and are read by
- * bars ago from the script's current bar. A chart is played by Run: the bars already loaded as
- * history in time order, then each bar the host plays. An indicator made through a factory method
+ * bars ago from the script's current bar. An indicator made through a factory method
  * is computed bar by bar on its input when it is read, up to the bar its owner has reached.
  * Nothing is rendered.
  */
@@ -92,10 +91,8 @@ namespace NinjaTrader.NinjaScript
 		private int[] currentBars = new int[0];
 		private Series<double>[] values = new Series<double>[0];
 		private BrushSeries[] plotBrushes = new BrushSeries[0];
-		// Series added in Configure, requested before DataLoaded.
+		// Series added in Configure; NinjaTrader requests them for the chart.
 		private readonly List<BarsRequest> added = new List<BarsRequest>();
-		private readonly List<BarsRequest> requests = new List<BarsRequest>();
-		private readonly List<EventHandler<BarsUpdateEventArgs>> handlers = new List<EventHandler<BarsUpdateEventArgs>>();
 		private readonly object sync = new object();
 		// For an indicator made through a factory method: its input when that is not a Bars object,
 		// how many input bars its owner has reached, how many bars it has computed, and the
@@ -178,65 +175,6 @@ namespace NinjaTrader.NinjaScript
 				}
 				computed = n;
 			}
-		}
-
-		// Stand-in only: what a chart does with this script, called after SetState(SetDefaults)
-		// and any property changes, with a request already made for the chart's bars. The series
-		// added in Configure are requested, the bars already there are processed as history in
-		// time order (a bar of a later series after the primary bar of the same time), then each
-		// update the host plays, series by series in the order of their requests.
-		public void Run(BarsRequest primary)
-		{
-			lock (sync)
-			{
-				Instrument = primary.Instrument;
-				requests.Add(primary);
-				SetState(State.Configure);
-				foreach (BarsRequest r in added)
-				{
-					r.Request(delegate { });
-					requests.Add(r);
-				}
-				barsArray = requests.Select(r => r.Bars).ToArray();
-				currentBars = Enumerable.Repeat(-1, barsArray.Length).ToArray();
-				SetState(State.DataLoaded);
-				SetState(State.Historical);
-				var history = new List<Tuple<DateTime, int, int>>();
-				for (int k = 0; k < barsArray.Length; k++)
-					for (int j = 0; j < barsArray[k].Count; j++)
-						history.Add(Tuple.Create(barsArray[k].GetTime(j), k, j));
-				foreach (var bar in history.OrderBy(h => h.Item1).ThenBy(h => h.Item2))
-					Process(bar.Item2, bar.Item3);
-				SetState(State.Transition);
-				SetState(State.Realtime);
-				for (int k = 0; k < requests.Count; k++)
-				{
-					int series = k;
-					EventHandler<BarsUpdateEventArgs> h = delegate { lock (sync) Process(series, barsArray[series].Count - 1); };
-					handlers.Add(h);
-					requests[k].Update += h;
-				}
-			}
-		}
-
-		// Stand-in only: the chart closes.
-		public void Stop()
-		{
-			lock (sync)
-			{
-				for (int k = 0; k < handlers.Count; k++) requests[k].Update -= handlers[k];
-				handlers.Clear();
-				foreach (BarsRequest r in added) r.Dispose();
-				SetState(State.Terminated);
-			}
-		}
-
-		// OnBarUpdate runs once every series has a bar, as in NinjaTrader.
-		private void Process(int series, int bar)
-		{
-			currentBars[series] = bar;
-			BarsInProgress = series;
-			if (currentBars.All(c => c >= 0)) OnBarUpdate();
 		}
 
 		// The factory methods' part: one indicator per type, parameters and input, made on the
