@@ -312,7 +312,7 @@ namespace TelteRio.Core
             if (i.Stale || i.Regime == RegimeState.Warmup || i.Price <= 0 || i.Atr <= 0) return null;
             string turning = TurningSide(i, c);
             if (turning != null)
-                return c.TurningPlan != "resume" ? turning : (turning == "SHORT" ? "LONG" : "SHORT");
+                return c.TurningPlan != "resume" ? (turning == "SHORT" ? "LONG" : "SHORT") : turning;
             if (i.Regime == RegimeState.LongsOk) return "LONG";
             if (i.Regime == RegimeState.ShortsOk) return "SHORT";
             double up = (i.Price - i.Ema9) / i.Atr;

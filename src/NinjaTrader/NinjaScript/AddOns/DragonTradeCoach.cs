@@ -824,10 +824,12 @@ namespace NinjaTrader.NinjaScript.AddOns
 
 		public ZonesView Zones()
 		{
-			CoachSnapshot s = Snapshot();
+			CoachSnapshot s;
+			bool ok;
+			lock (sync) { s = Snapshot(); ok = regime.Last.Bars > 0; }
 			var z = new ZonesView
 			{
-				Ok = regime.Last.Bars > 0, NowEt = s.NowEt, BarCloseEt = s.BarCloseEt, Regime = s.Regime, Stale = s.Stale, Turning = s.Turning,
+				Ok = ok, NowEt = s.NowEt, BarCloseEt = s.BarCloseEt, Regime = s.Regime, Stale = s.Stale, Turning = s.Turning,
 				InPosition = s.InPosition, Ema9 = s.Ema9, Atr = s.Atr, ZoneAtr = s.ZoneAtr, ChaseAtr = s.ChaseAtr, StopAtr = s.StopAtr,
 				AtrBracket = s.AtrBracket, RiskUsd = s.RiskUsd, TargetR = s.TargetR, Instrument = s.RegimeInstrument, Headline = s.Headline
 			};
@@ -986,7 +988,6 @@ namespace NinjaTrader.NinjaScript.AddOns
 					w.LockedUntilEt = null;
 					w.Day.LastLossExitEt = null;
 					w.Day.LastExitEt = null;
-					w.Day.WinStreak = 0;
 					w.LastEntryEt = null;
 				}
 				return null;
@@ -1034,7 +1035,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				foreach (string n in (names ?? new string[0]).Where(x => !string.IsNullOrWhiteSpace(x)))
 				{
 					if (keep.Any(a => string.Equals(CoachConfig.Norm(a.Name), CoachConfig.Norm(n), StringComparison.OrdinalIgnoreCase))) continue;
-					keep.Add(config.Find(n) ?? new AccountConfig { Name = CoachConfig.Norm(n), Group = IsPracticeAccount(n, "") ? "Sim" : "" });
+					keep.Add(config.Find(n) ?? new AccountConfig { Name = CoachConfig.Norm(n) });
 				}
 				if (keep.Count == 0) return "Pick at least one account to watch";
 				config.Accounts = keep;
