@@ -189,7 +189,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				config = CoachConfig.Load(Path.Combine(DataDir, "config.json"), warnings);
 				foreach (string w in warnings) Print("Dragon Trade Coach config: " + w);
 				AttachAccounts();
-				RebuildDays();
+				RebuildDays(watched);
 				StartMarketData();
 				Calibrate();
 				license.Key = LoadKey();
@@ -207,13 +207,16 @@ namespace NinjaTrader.NinjaScript.AddOns
 			if (baselineBars != null) { baselineBars.Dispose(); baselineBars = null; }
 		}
 
+		// An account that stays watched keeps its positions, day state and locks.
 		private void AttachAccounts()
 		{
+			List<Watched> before = watched.ToList();
 			foreach (Watched w in watched) Detach(w);
 			watched.Clear();
 			foreach (AccountConfig a in config.Accounts)
 			{
-				var w = new Watched { Config = a };
+				var w = before.FirstOrDefault(o => string.Equals(CoachConfig.Norm(o.Config.Name), CoachConfig.Norm(a.Name), StringComparison.OrdinalIgnoreCase)) ?? new Watched();
+				w.Config = a;
 				lock (Account.All)
 					w.Account = Account.All.FirstOrDefault(x => string.Equals(CoachConfig.Norm(x.Name), CoachConfig.Norm(a.Name), StringComparison.OrdinalIgnoreCase));
 				if (w.Account != null)
@@ -234,14 +237,14 @@ namespace NinjaTrader.NinjaScript.AddOns
 		}
 
 		// Today's counters from today's trade log; positions open now start again from the next fill.
-		private void RebuildDays()
+		private void RebuildDays(IEnumerable<Watched> which)
 		{
 			DateTime day = DayState.TradingDayOf(NowEt());
 			string path = Path.Combine(LogsDir, "trades_" + day.ToString("yyyyMMdd", Inv) + ".csv");
 			Dictionary<string, DayState> days = new Dictionary<string, DayState>();
 			try { if (File.Exists(path)) days = DayState.Rebuild(File.ReadAllLines(path), day); }
 			catch (Exception e) { logProblem = "trade log not read: " + e.Message; }
-			foreach (Watched w in watched)
+			foreach (Watched w in which)
 			{
 				DayState d;
 				w.Day = days.TryGetValue(w.Config.Name, out d) ? d : new DayState();
@@ -861,9 +864,20 @@ namespace NinjaTrader.NinjaScript.AddOns
 
 		// ---------- Settings from the window ----------
 
+		// Writes what the window sets onto config.json as it stands, so the calibrated notes and
+		// levels on the live prompt settings never replace the trader's own.
 		private void Save()
 		{
-			try { File.WriteAllText(Path.Combine(DataDir, "config.json"), config.ToJson(), System.Text.Encoding.UTF8); }
+			string path = Path.Combine(DataDir, "config.json");
+			try
+			{
+				CoachConfig file = CoachConfig.Load(path, new List<string>());
+				PromptConfig p = config.Prompts, f = file.Prompts;
+				file.Accounts = config.Accounts;
+				f.Filters = p.Filters;
+				f.BracketMode = p.BracketMode; f.RiskUsd = p.RiskUsd; f.TargetR = p.TargetR; f.MaxContracts = p.MaxContracts;
+				File.WriteAllText(path, file.ToJson(), System.Text.Encoding.UTF8);
+			}
 			catch (Exception e) { logProblem = "config.json: " + e.Message; }
 		}
 
@@ -1040,8 +1054,10 @@ namespace NinjaTrader.NinjaScript.AddOns
 				if (keep.Count == 0) return "Pick at least one account to watch";
 				config.Accounts = keep;
 				Save();
+				List<Watched> before = watched.ToList();
 				AttachAccounts();
-				RebuildDays();
+				RebuildDays(watched.Except(before).ToList());
+				if (WatchedFor(activeAccount) == null) { activeAccount = ""; activeFromUi = false; }
 				return "Watching " + string.Join(", ", keep.Select(a => a.Name));
 			}
 		}
