@@ -325,19 +325,10 @@ namespace NinjaTrader.NinjaScript.AddOns
 			}
 		}
 
-		private string BracketLabel()
+		// The baseline's bracket from the config: the ATR bracket, else the fixed ticks, else the
+		// baseline's own fixed points.
+		private BaselineSettings Baseline()
 		{
-			PromptConfig p = config.Prompts;
-			return p.BracketMode == "atr"
-				? string.Format(Inv, "stop {0:0.##} ATR, {1:0.##}R", p.StopAtr, p.TargetR)
-				: string.Format(Inv, "{0:0}/{1:0} ticks", p.StopTicks, p.TargetTicks);
-		}
-
-		private void RunBaseline(Bars b)
-		{
-			var bars = new List<Bar1>();
-			for (int i = 0; b != null && i < b.Count; i++)
-				bars.Add(new Bar1 { CloseEt = ToEt(b.GetTime(i)), O = b.GetOpen(i), H = b.GetHigh(i), L = b.GetLow(i), C = b.GetClose(i), V = b.GetVolume(i) });
 			PromptConfig p = config.Prompts;
 			var s = new BaselineSettings
 			{
@@ -346,6 +337,24 @@ namespace NinjaTrader.NinjaScript.AddOns
 				WindowStartMin = config.Rules.WindowStartMin, WindowEndMin = config.Rules.WindowEndMin
 			};
 			if (p.StopTicks > 0 && p.TargetTicks > 0) { s.StopPts = p.StopTicks * p.TickSize; s.TargetPts = p.TargetTicks * p.TickSize; }
+			return s;
+		}
+
+		private string BracketLabel()
+		{
+			BaselineSettings s = Baseline();
+			return s.StopAtr > 0
+				? string.Format(Inv, "stop {0:0.##} ATR, {1:0.##}R", s.StopAtr, s.TargetR)
+				: string.Format(Inv, "{0:0.##}/{1:0.##} pts", s.StopPts, s.TargetPts);
+		}
+
+		private void RunBaseline(Bars b)
+		{
+			var bars = new List<Bar1>();
+			for (int i = 0; b != null && i < b.Count; i++)
+				bars.Add(new Bar1 { CloseEt = ToEt(b.GetTime(i)), O = b.GetOpen(i), H = b.GetHigh(i), L = b.GetLow(i), C = b.GetClose(i), V = b.GetVolume(i) });
+			PromptConfig p = config.Prompts;
+			BaselineSettings s = Baseline();
 			baseline = MarketBaseline.Run(bars, s);
 			p.BaselineLine = baseline.Summary(BracketLabel());
 			p.BaselineWinRate = baseline.Trades >= 20 ? baseline.WinRate : -1;
@@ -582,13 +591,14 @@ namespace NinjaTrader.NinjaScript.AddOns
 				T(t.EntryEt), T(exitEt), DayState.TradingDayOf(exitEt).ToString("yyyy-MM-dd", Inv), w.Config.Name, side, t.Source,
 				t.Instrument.FullName, N(t.EntryValue / t.EnteredQty), N(t.ExitValue / t.ExitedQty), N(pts), t.AddsToLoser.ToString(Inv),
 				t.MaxQty.ToString(Inv), N(t.Realized), t.Alignment, dist, N(t.Mae), N(t.Mfe), t.Regime, string.Join(";", t.Rules), notes));
-			if (t.Source == "manual" || t.Source == "external")
+			bool own = t.Source == "manual" || t.Source == "external";
+			if (own)
 				AppendLog("outcomes.csv", OutcomesHeader, string.Join(",", T(t.EntryEt), w.Config.Name, side, N(pts), N(t.Mae), N(t.Mfe), dist));
 			if (t.Source == "copier") return;
 			w.Day.OwnRealized += t.Realized;
 			w.Day.OnTradeClosed(new TradeRoll { Realized = t.Realized, ExitEt = exitEt }, t.MaxQty * t.PointValue);
 			Print(string.Format(Inv, "Dragon Trade Coach: {0} {1} {2} closed {3:+0.00;-0.00}$ ({4})", w.Config.Name, side, t.Instrument.FullName, t.Realized, t.Source));
-			if (t.Source == "manual") Calibrate();
+			if (own) Calibrate();
 		}
 
 		private void LogFill(Watched w, OpenTrade t, DateTime et, string kind, bool buy, int qty, double price, double? dist)
