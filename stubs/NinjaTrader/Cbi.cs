@@ -228,11 +228,6 @@ namespace NinjaTrader.Cbi
 			o.Filled = o.Quantity;
 			o.AverageFillPrice = price;
 			Raise(o, OrderState.Filled);
-			var x = new Execution { Account = this, Instrument = o.Instrument, Order = o, Name = o.Name, Price = price, Quantity = o.Quantity,
-				MarketPosition = o.IsLong ? MarketPosition.Long : MarketPosition.Short, Time = Core.Globals.Now };
-			var xh = ExecutionUpdate;
-			if (xh != null) xh(this, new ExecutionEventArgs { Execution = x });
-
 			// Signed position arithmetic: adding keeps a volume-weighted average, crossing zero
 			// starts again at the fill price.
 			Position p = PositionOf(o.Instrument);
@@ -244,6 +239,10 @@ namespace NinjaTrader.Cbi
 			p.Quantity = Math.Abs(after);
 			p.AveragePrice = after == 0 ? 0 : avg;
 			p.MarketPosition = after > 0 ? MarketPosition.Long : after < 0 ? MarketPosition.Short : MarketPosition.Flat;
+			var x = new Execution { Account = this, Instrument = o.Instrument, Order = o, Name = o.Name, Price = price, Quantity = o.Quantity,
+				MarketPosition = o.IsLong ? MarketPosition.Long : MarketPosition.Short, Time = Core.Globals.Now };
+			var xh = ExecutionUpdate;
+			if (xh != null) xh(this, new ExecutionEventArgs { Execution = x });
 			var ph = PositionUpdate;
 			if (ph != null) ph(this, new PositionEventArgs { Position = p });
 		}

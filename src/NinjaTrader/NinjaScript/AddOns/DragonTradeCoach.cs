@@ -35,6 +35,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 		private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 		private const string FillsHeader = "time_et,account,instrument,kind,side,qty,price,position_after,source,entry_dist_atr,regime,filters_on,filters_pass";
 		private const string TradesHeader = "entry_time_et,exit_time_et,trading_day,account,side,source,instrument,entry_price,exit_price,pnl_pts,adds_to_loser,max_qty,pnl_gross,alignment,entry_dist_atr,mae_pts,mfe_pts,regime,rules,notes";
+		private const string DailyLossNote = "ENFORCED: daily loss";
 		private const string OutcomesHeader = "entry_time,account,side,pnl_pts,mae_pts,mfe_pts,dist_atr";
 
 		private readonly object sync = new object();
@@ -79,7 +80,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 			public double Avg, EntryValue, ExitValue, Realized, PointValue, Mae, Mfe;
 			public double? DistAtr;
 			public DateTime EntryEt;
-			public bool Long, Enforced;
+			public bool Long;
 		}
 
 		protected override void OnStateChange()
@@ -242,13 +243,17 @@ namespace NinjaTrader.NinjaScript.AddOns
 			DateTime day = DayState.TradingDayOf(NowEt());
 			string path = Path.Combine(LogsDir, "trades_" + day.ToString("yyyyMMdd", Inv) + ".csv");
 			Dictionary<string, DayState> days = new Dictionary<string, DayState>();
-			try { if (File.Exists(path)) days = DayState.Rebuild(File.ReadAllLines(path), day); }
+			string[] lines = new string[0];
+			try { if (File.Exists(path)) days = DayState.Rebuild(lines = File.ReadAllLines(path), day); }
 			catch (Exception e) { logProblem = "trade log not read: " + e.Message; }
 			foreach (Watched w in which)
 			{
 				DayState d;
 				w.Day = days.TryGetValue(w.Config.Name, out d) ? d : new DayState();
 				w.Day.RollIfNeeded(NowEt());
+				// A daily-loss lock holds until 18:00 ET through a restart.
+				if (lines.Select(l => l.Split(',')).Any(f => f.Length > 19 && f[3] == w.Config.Name && f[19] == DailyLossNote))
+					w.LockedUntilEt = day.AddHours(18);
 			}
 		}
 
@@ -465,13 +470,14 @@ namespace NinjaTrader.NinjaScript.AddOns
 		{
 			if (!config.Enforce.FlattenLockedFills) return;
 			Print("Dragon Trade Coach ENFORCE: entry filled while " + w.Config.Name + " is locked; flattening " + instrument.FullName);
-			Flatten(w, instrument);
+			Flatten(w, instrument, "ENFORCED");
 		}
 
-		private void Flatten(Watched w, Instrument instrument)
+		// Closes the position; the trade's notes say why.
+		private void Flatten(Watched w, Instrument instrument, string notes)
 		{
 			OpenTrade t;
-			if (w.Positions.TryGetValue(instrument.FullName, out t)) t.Enforced = true;
+			if (w.Positions.TryGetValue(instrument.FullName, out t)) t.Notes = notes;
 			w.Account.Flatten(new[] { instrument });
 		}
 
@@ -585,20 +591,20 @@ namespace NinjaTrader.NinjaScript.AddOns
 		{
 			double pts = t.ExitedQty > 0 ? t.Realized / t.PointValue / t.ExitedQty : 0;
 			string side = t.Long ? "LONG" : "SHORT";
-			string notes = t.Enforced ? "ENFORCED" : "";
 			string dist = t.DistAtr.HasValue ? t.DistAtr.Value.ToString("0.###", Inv) : "";
 			AppendLog("trades_" + DayState.TradingDayOf(exitEt).ToString("yyyyMMdd", Inv) + ".csv", TradesHeader, string.Join(",",
 				T(t.EntryEt), T(exitEt), DayState.TradingDayOf(exitEt).ToString("yyyy-MM-dd", Inv), w.Config.Name, side, t.Source,
 				t.Instrument.FullName, N(t.EntryValue / t.EnteredQty), N(t.ExitValue / t.ExitedQty), N(pts), t.AddsToLoser.ToString(Inv),
-				t.MaxQty.ToString(Inv), N(t.Realized), t.Alignment, dist, N(t.Mae), N(t.Mfe), t.Regime, string.Join(";", t.Rules), notes));
+				t.MaxQty.ToString(Inv), N(t.Realized), t.Alignment, dist, N(t.Mae), N(t.Mfe), t.Regime, string.Join(";", t.Rules), t.Notes));
 			bool own = t.Source == "manual" || t.Source == "external";
 			if (own)
 				AppendLog("outcomes.csv", OutcomesHeader, string.Join(",", T(t.EntryEt), w.Config.Name, side, N(pts), N(t.Mae), N(t.Mfe), dist));
-			if (t.Source == "copier") return;
+			Print(string.Format(Inv, "Dragon Trade Coach: {0} {1} {2} closed {3:+0.00;-0.00}$ ({4})", w.Config.Name, side, t.Instrument.FullName, t.Realized, t.Source));
+			// Only the trader's own trades count for the day, as DayState.Rebuild counts them.
+			if (!own) return;
 			w.Day.OwnRealized += t.Realized;
 			w.Day.OnTradeClosed(new TradeRoll { Realized = t.Realized, ExitEt = exitEt }, t.MaxQty * t.PointValue);
-			Print(string.Format(Inv, "Dragon Trade Coach: {0} {1} {2} closed {3:+0.00;-0.00}$ ({4})", w.Config.Name, side, t.Instrument.FullName, t.Realized, t.Source));
-			if (own) Calibrate();
+			Calibrate();
 		}
 
 		private void LogFill(Watched w, OpenTrade t, DateTime et, string kind, bool buy, int qty, double price, double? dist)
@@ -694,18 +700,18 @@ namespace NinjaTrader.NinjaScript.AddOns
 			{
 				w.LockedUntilEt = now.Date.AddHours(now.Hour >= 18 ? 42 : 18);
 				Print(string.Format(Inv, "Dragon Trade Coach ENFORCE: {0} day {1:0} at the daily loss -{2:0}; flattened and locked until 18:00 ET", w.Config.Name, day, w.Config.DailyLoss));
-				foreach (OpenTrade t in open) Flatten(w, t.Instrument);
+				foreach (OpenTrade t in open) Flatten(w, t.Instrument, DailyLossNote);
 			}
 			else if (w.Config.FlattenAtTarget && w.Config.Banking > 0 && day >= w.Config.Banking && open.Count > 0)
 			{
 				Print(string.Format(Inv, "Dragon Trade Coach ENFORCE: {0} day +{1:0} reached the target +{2:0}; flattened", w.Config.Name, day, w.Config.Banking));
-				foreach (OpenTrade t in open) Flatten(w, t.Instrument);
+				foreach (OpenTrade t in open) Flatten(w, t.Instrument, "ENFORCED");
 			}
 		}
 
 		private double DayPnl(Watched w)
 		{
-			return w.Day.OwnRealized + w.Positions.Values.Where(t => t.Source != "copier").Sum(t => OpenPnl(t, LastPriceFor(t.Instrument)));
+			return w.Day.OwnRealized + w.Positions.Values.Where(t => t.Source == "manual" || t.Source == "external").Sum(t => OpenPnl(t, LastPriceFor(t.Instrument)));
 		}
 
 		private bool Connected(Watched w)
