@@ -169,10 +169,15 @@ namespace TelteRio.Tests
             Coach.Restart();
             AccountRow after = Row();
             Assert.Equal((before.DayPnl, before.Stats, before.Tag), (after.DayPnl, after.Stats, after.Tag));
+            // A position open at a restart is no log row: it stays, and closes as one trade.
+            At(12, 20010, OrderAction.Buy);
+            Coach.Restart();
+            At(13, 20020, OrderAction.Sell);
+            Assert.Equal(new[] { "LONG", "20010", "20020" }, Log("trades_20261215.csv").Last().Skip(4).Take(5).Where((f, i) => i == 0 || i > 2).ToArray());
         }
 
-        // An opening order named outside the configured lists ("other") counts live, so it must
-        // count again after a restart.
+        // An opening order named outside the configured lists ("other") is not the trader's own:
+        // it counts for the day neither live nor rebuilt.
         [Fact]
         public void TradesOfUnlistedOrderNames_CountForTheDayNeitherLiveNorAfterRestart()
         {

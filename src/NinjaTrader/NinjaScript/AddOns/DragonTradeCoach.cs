@@ -173,11 +173,12 @@ namespace NinjaTrader.NinjaScript.AddOns
 			return practice(name) || practice(group);
 		}
 
+		// Open positions stay: they are in no log.
 		public void Restart()
 		{
 			lock (sync)
 			{
-				Stop();
+				StopMarketData();
 				Start();
 			}
 		}
@@ -204,6 +205,11 @@ namespace NinjaTrader.NinjaScript.AddOns
 		{
 			foreach (Watched w in watched) Detach(w);
 			watched.Clear();
+			StopMarketData();
+		}
+
+		private void StopMarketData()
+		{
 			if (regimeBars != null) { regimeBars.Update -= OnRegimeUpdate; regimeBars.Dispose(); regimeBars = null; }
 			if (baselineBars != null) { baselineBars.Dispose(); baselineBars = null; }
 		}
