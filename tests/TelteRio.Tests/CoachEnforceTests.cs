@@ -102,6 +102,22 @@ namespace TelteRio.Tests
             Assert.Equal(new[] { OrderState.Working, OrderState.Cancelled, OrderState.Working }, new[] { stop, add, copier }.Select(o => o.OrderState));
         }
 
+        // Whether an order only reduces comes from NinjaTrader's position, which also holds a
+        // position opened before the coach started.
+        [Fact]
+        public void EnforceOrder_LeavesTheStopOfAPositionOpenedBeforeTheCoachStarted()
+        {
+            History(Day.AddHours(7).AddMinutes(1), 120, i => 20000 + i * 0.25);
+            Submit(Sim, OrderAction.Buy, 1);
+            Start(("{'accounts': [{" + Small + ", 'enforce': true}]}").Replace('\'', '"'));
+            At(1, 20030, OrderAction.Buy);
+            At(2, 20020, OrderAction.Sell);
+            Assert.Equal("LOCK: SIT OUT", Tag());
+            Order stop = Submit(Sim, OrderAction.Sell, 1, "Stop1", OrderType.StopMarket, 20000);
+            Assert.False(Coach.EnforceOrder("Sim101", stop));
+            Assert.Equal(OrderState.Working, stop.OrderState);
+        }
+
         [Fact]
         public void EnforceOrder_CancelsAnAddToALoserPastTheAllowedCount()
         {

@@ -142,6 +142,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				}
 			}
 			catch (Exception) { }
+			w.Closed += (o, ev) => WriteBounds(w.Bounds);
 			w.Show();
 		}
 
@@ -151,7 +152,12 @@ namespace NinjaTrader.NinjaScript.AddOns
 			lock (TelteRioWindow.OpenWindows)
 				foreach (TelteRioWindow w in TelteRioWindow.OpenWindows)
 					if (!string.IsNullOrEmpty(w.Bounds)) bounds = w.Bounds;
-			if (bounds == null) return;
+			WriteBounds(bounds);
+		}
+
+		private void WriteBounds(string bounds)
+		{
+			if (string.IsNullOrEmpty(bounds)) return;
 			try { File.WriteAllText(Path.Combine(DataDir, "window.txt"), bounds); }
 			catch (Exception e) { Print("Dragon Trade Coach: window position not saved: " + e.Message); }
 		}
@@ -222,6 +228,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 			watched.Clear();
 			foreach (AccountConfig a in config.Accounts)
 			{
+				if (WatchedFor(a.Name) != null) continue;   // the same account listed twice
 				var w = before.FirstOrDefault(o => string.Equals(CoachConfig.Norm(o.Config.Name), CoachConfig.Norm(a.Name), StringComparison.OrdinalIgnoreCase)) ?? new Watched();
 				w.Config = a;
 				lock (Account.All)
@@ -289,7 +296,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 			regimeBars.Request((r, error, message) =>
 			{
 				if (error != ErrorCode.NoError) { Print("Dragon Trade Coach: 5m bars failed: " + message); return; }
-				lock (sync) FeedRegime(r);
+				lock (sync) if (r == regimeBars) FeedRegime(r);
 			});
 			if (config.BaselineDays <= 0) return;
 			DateTime now = NinjaTrader.Core.Globals.Now;
@@ -298,7 +305,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 			baselineBars.Request((r, error, message) =>
 			{
 				if (error != ErrorCode.NoError) { Print("Dragon Trade Coach: 1m baseline bars failed: " + message); return; }
-				lock (sync) RunBaseline(r.Bars);
+				lock (sync) if (r == baselineBars) RunBaseline(r.Bars);
 			});
 		}
 
@@ -435,14 +442,19 @@ namespace NinjaTrader.NinjaScript.AddOns
 
 		private bool EnforceOrder(Watched w, Order order)
 		{
-			if (config.ClassifyOrderName(order.Name) == "copier") return false;
+			if (w.Account == null || config.ClassifyOrderName(order.Name) == "copier") return false;
 			OpenTrade t;
-			int pos = w.Positions.TryGetValue(order.Instrument.FullName, out t) ? t.Qty : 0;
+			w.Positions.TryGetValue(order.Instrument.FullName, out t);
+			// Whether the order opens is read from NinjaTrader's own position, which also holds a
+			// position opened before the coach started.
+			Position real;
+			lock (w.Account.Positions) real = w.Account.Positions.FirstOrDefault(p => p.Instrument == order.Instrument);
+			int pos = real == null ? 0 : real.MarketPosition == MarketPosition.Short ? -real.Quantity : real.Quantity;
 			if (!Opens(pos, order.IsLong)) return false;
 			string tag = Tag(w, NowEt());
 			string why = null;
 			if (tag.StartsWith("LOCK:") && config.Enforce.CancelEntries) why = tag;
-			else if (pos != 0 && config.Enforce.BlockAddToLoser && OpenPnl(t, LastPriceFor(t.Instrument)) < 0
+			else if (t != null && config.Enforce.BlockAddToLoser && OpenPnl(t, LastPriceFor(t.Instrument)) < 0
 				&& t.AddsToLoser + 1 > config.Rules.MaxAddsToLoser)
 				why = "add to a loser past " + config.Rules.MaxAddsToLoser;
 			if (why == null) return false;
@@ -451,7 +463,8 @@ namespace NinjaTrader.NinjaScript.AddOns
 			return true;
 		}
 
-		private double LastPriceFor(Instrument i) { return i == regimeInstrument && lastPrice > 0 ? lastPrice : 0; }
+		// The regime's last price serves the instruments it applies to (NQ and MNQ move together).
+		private double LastPriceFor(Instrument i) { return AppliesTo(i) && lastPrice > 0 ? lastPrice : 0; }
 
 		private void OnExecutionUpdate(object sender, ExecutionEventArgs e)
 		{
@@ -483,7 +496,12 @@ namespace NinjaTrader.NinjaScript.AddOns
 		private void Flatten(Watched w, Instrument instrument, string notes)
 		{
 			OpenTrade t;
-			if (w.Positions.TryGetValue(instrument.FullName, out t)) t.Notes = notes;
+			if (w.Positions.TryGetValue(instrument.FullName, out t))
+			{
+				// Already sent: the closing fill is on its way.
+				if (t.Notes.Length > 0) return;
+				t.Notes = notes;
+			}
 			w.Account.Flatten(new[] { instrument });
 		}
 
@@ -504,8 +522,8 @@ namespace NinjaTrader.NinjaScript.AddOns
 				t.Realized += (x.Price - t.Avg) * Math.Sign(before) * closing * t.PointValue;
 				t.ExitValue += x.Price * closing;
 				t.ExitedQty += closing;
-				t.Qty += Math.Sign(q) * closing;
 				Excursion(t, x.Price);
+				t.Qty += Math.Sign(q) * closing;
 				LogFill(w, t, et, "exit", q > 0, closing, x.Price, null);
 				if (t.Qty == 0) { w.Positions.Remove(key); CloseTrade(w, t, et); }
 				q -= Math.Sign(q) * closing;
@@ -686,7 +704,8 @@ namespace NinjaTrader.NinjaScript.AddOns
 					}
 					if (EnforceActs(w)) EnforceDay(w, now);
 				}
-				if (license.Key.Length > 0 && !license.Busy && (now - licenseCheckedEt).TotalHours >= 24) CheckLicense("check", license.Key);
+				// Once a day by the host clock; a Playback clock set back a day counts too.
+				if (license.Key.Length > 0 && !license.Busy && Math.Abs((now - licenseCheckedEt).TotalHours) >= 24) CheckLicense("check", license.Key);
 			}
 		}
 
@@ -871,8 +890,9 @@ namespace NinjaTrader.NinjaScript.AddOns
 		{
 			lock (sync)
 			{
-				var loss = config.Accounts.ToDictionary(a => a.Name, a => a.DailyLoss, StringComparer.OrdinalIgnoreCase);
-				var bank = config.Accounts.ToDictionary(a => a.Name, a => a.Banking, StringComparer.OrdinalIgnoreCase);
+				var loss = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
+				var bank = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
+				foreach (AccountConfig a in Enumerable.Reverse(config.Accounts)) { loss[a.Name] = a.DailyLoss; bank[a.Name] = a.Banking; }
 				double l0 = new AccountConfig().DailyLoss, b0 = new AccountConfig().Banking;
 				return new ReportSettings
 				{
@@ -1124,7 +1144,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				if (key.Length > 0)
 					ThreadPool.QueueUserWorkItem(o => { try { Post("deactivate", key); } catch (Exception e) { Print("Dragon Trade Coach licence: release failed: " + e.Message); } });
 				try { File.Delete(Path.Combine(DataDir, "license.json")); } catch (Exception) { }
-				license.Key = ""; license.Valid = false; license.Plan = ""; license.DaysLeft = 0;
+				license.Key = ""; license.Valid = false; license.Busy = false; license.Plan = ""; license.DaysLeft = 0;
 				license.Why = "deactivated"; license.Message = "License released on this machine.";
 			}
 		}
@@ -1154,8 +1174,8 @@ namespace NinjaTrader.NinjaScript.AddOns
 				catch (Exception e) { failure = e.Message; }
 				lock (sync)
 				{
-					license.Busy = false;
 					if (license.Key != key) return;
+					license.Busy = false;
 					object v;
 					license.Valid = answer != null && answer.TryGetValue("valid", out v) && v is bool && (bool)v;
 					license.Why = answer == null ? failure : Text(answer, "why");
