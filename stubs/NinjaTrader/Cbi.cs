@@ -13,13 +13,13 @@ using System.Linq;
 namespace NinjaTrader.Cbi
 {
 	public enum ConnectionStatus { Connected, Connecting, ConnectionLost, Disconnected, Disconnecting }
-	public enum ErrorCode { NoError, UserAbort, Panic }
+	public enum ErrorCode { NoError }
 	public enum MarketPosition { Flat, Long, Short }
 	public enum OrderAction { Buy, BuyToCover, Sell, SellShort }
 	public enum OrderEntry { Automated, Manual }
 	public enum OrderState { Initialized, Submitted, Accepted, TriggerPending, Working, ChangePending, ChangeSubmitted, CancelPending, CancelSubmitted, Cancelled, Rejected, PartFilled, Filled, Unknown }
 	public enum OrderType { Limit, Market, MIT, StopLimit, StopMarket }
-	public enum TimeInForce { Day, Gtc }
+	public enum TimeInForce { Day }
 
 	public class Connection
 	{
@@ -75,22 +75,17 @@ namespace NinjaTrader.Cbi
 
 	public class Order
 	{
-		private static long nextId;
 		public Account Account { get; internal set; }
 		public Instrument Instrument { get; internal set; }
 		public string Name { get; internal set; }
-		public string OrderId { get; } = System.Threading.Interlocked.Increment(ref nextId).ToString();
 		public OrderAction OrderAction { get; internal set; }
 		public OrderType OrderType { get; internal set; }
 		public OrderState OrderState { get; internal set; }
 		public int Quantity { get; internal set; }
 		public int Filled { get; internal set; }
-		public double AverageFillPrice { get; internal set; }
 		public double LimitPrice { get; internal set; }
 		public double StopPrice { get; internal set; }
-		public DateTime Time { get; internal set; }
 		public bool IsLong { get { return OrderAction == OrderAction.Buy || OrderAction == OrderAction.BuyToCover; } }
-		public bool IsShort { get { return !IsLong; } }
 
 		public static bool IsTerminalState(OrderState s)
 		{
@@ -100,11 +95,9 @@ namespace NinjaTrader.Cbi
 
 	public class Execution
 	{
-		private static long nextId;
 		public Account Account { get; internal set; }
 		public Instrument Instrument { get; internal set; }
 		public Order Order { get; internal set; }
-		public string ExecutionId { get; } = System.Threading.Interlocked.Increment(ref nextId).ToString();
 		public string Name { get; internal set; }
 		public MarketPosition MarketPosition { get; internal set; }
 		public double Price { get; internal set; }
@@ -124,28 +117,17 @@ namespace NinjaTrader.Cbi
 	public class ExecutionEventArgs : EventArgs
 	{
 		public Execution Execution { get; internal set; }
-		public string ExecutionId { get { return Execution.ExecutionId; } }
-		public MarketPosition MarketPosition { get { return Execution.MarketPosition; } }
-		public double Price { get { return Execution.Price; } }
-		public int Quantity { get { return Execution.Quantity; } }
-		public DateTime Time { get { return Execution.Time; } }
 	}
 
 	public class OrderEventArgs : EventArgs
 	{
 		public Order Order { get; internal set; }
 		public OrderState OrderState { get; internal set; }
-		public int Filled { get; internal set; }
-		public double AverageFillPrice { get; internal set; }
-		public DateTime Time { get; internal set; }
 	}
 
 	public class PositionEventArgs : EventArgs
 	{
 		public Position Position { get; internal set; }
-		public MarketPosition MarketPosition { get { return Position.MarketPosition; } }
-		public int Quantity { get { return Position.Quantity; } }
-		public double AveragePrice { get { return Position.AveragePrice; } }
 	}
 
 	public class Account
@@ -167,7 +149,7 @@ namespace NinjaTrader.Cbi
 		{
 			return new Order { Account = this, Instrument = instrument, OrderAction = action, OrderType = orderType,
 				Quantity = quantity, LimitPrice = limitPrice, StopPrice = stopPrice, Name = name ?? "",
-				OrderState = OrderState.Initialized, Time = Core.Globals.Now };
+				OrderState = OrderState.Initialized };
 		}
 
 		public void Submit(IEnumerable<Order> orders)
@@ -175,7 +157,6 @@ namespace NinjaTrader.Cbi
 			foreach (Order o in orders.ToList())
 			{
 				lock (Orders) Orders.Add(o);
-				o.Time = Core.Globals.Now;
 				Raise(o, OrderState.Submitted);
 				// A handler may cancel the order before it works or fills.
 				if (Order.IsTerminalState(o.OrderState)) continue;
@@ -220,13 +201,12 @@ namespace NinjaTrader.Cbi
 		{
 			o.OrderState = state;
 			var h = OrderUpdate;
-			if (h != null) h(this, new OrderEventArgs { Order = o, OrderState = state, Filled = o.Filled, AverageFillPrice = o.AverageFillPrice, Time = Core.Globals.Now });
+			if (h != null) h(this, new OrderEventArgs { Order = o, OrderState = state });
 		}
 
 		private void Fill(Order o, double price)
 		{
 			o.Filled = o.Quantity;
-			o.AverageFillPrice = price;
 			Raise(o, OrderState.Filled);
 			// Signed position arithmetic: adding keeps a volume-weighted average, crossing zero
 			// starts again at the fill price.
