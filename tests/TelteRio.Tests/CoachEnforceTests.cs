@@ -145,7 +145,7 @@ namespace TelteRio.Tests
             Play(Day.AddHours(9).AddMinutes(3), 19980);
             Coach.EnforceDay("Sim101");
             Assert.Equal(0, Position());
-            Assert.Equal("ENFORCED: daily loss", Notes());
+            Assert.Equal("flattened: daily loss", Notes());
             Assert.Equal("LOCK: DAILY LOSS", Tag());
             Play(Day.AddHours(17).AddMinutes(59), 19980);
             Assert.Equal("LOCK: DAILY LOSS", Tag());
@@ -153,19 +153,22 @@ namespace TelteRio.Tests
             Assert.Equal("OK", Tag());
         }
 
-        // The window's Restart button must not lift a daily-loss lock or forget the loss.
-        [Fact]
-        public void EnforcedDailyLoss_SurvivesRestart()
+        // The window's Restart button must not lift a daily-loss lock or change the day: trades
+        // flattened at the daily loss or at the target count live and after Restart.
+        [Theory]
+        [InlineData(", 'enforce': true", 19980, -100.0, "LOCK: DAILY LOSS", "1 trades  0W/1L  streak 0")]
+        [InlineData(", 'flattenAtTarget': true", 20060, 60.0, "BANKED", "1 trades  1W/0L  streak 1")]
+        public void EnforcedDailyLoss_SurvivesRestart(string flatten, double price, double day, string tag, string stats)
         {
-            Go("{" + Small + ", 'enforce': true}");
+            Go("{" + Small + flatten + "}");
             At(1, 20030, OrderAction.Buy);
-            Play(Day.AddHours(9).AddMinutes(3), 19980);
+            Play(Day.AddHours(9).AddMinutes(3), price);
             Coach.EnforceDay("Sim101");
             var before = Coach.Snapshot().Accounts[0];
             Coach.Restart();
             var after = Coach.Snapshot().Accounts[0];
-            Assert.Equal((-100.0, "LOCK: DAILY LOSS"), (before.DayPnl, before.Tag));
-            Assert.Equal("LOCK: DAILY LOSS", after.Tag);
+            Assert.Equal((0, day, tag, stats), (Position(), before.DayPnl, before.Tag, before.Stats));
+            Assert.Equal((day, tag, stats), (after.DayPnl, after.Tag, after.Stats));
         }
 
         [Fact]
@@ -179,7 +182,7 @@ namespace TelteRio.Tests
             Assert.Null(Coach.SetFlattenAtTarget("Sim101", true));
             Coach.EnforceDay("Sim101");
             Assert.Equal(0, Position());
-            Assert.Equal("ENFORCED", Notes());
+            Assert.Equal("flattened: target", Notes());
         }
 
         [Fact]
@@ -207,6 +210,7 @@ namespace TelteRio.Tests
             Assert.Equal("LOCK: SIT OUT", Tag());
             Assert.Null(Coach.ResetLocks("Sim101"));
             Assert.Equal("OK", Tag());
+            Assert.Equal((0.0, "0 trades  0W/0L  streak 0"), (Coach.Snapshot().Accounts[0].DayPnl, Coach.Snapshot().Accounts[0].Stats));
             string refusal = Coach.ResetLocks("Live1");
             Assert.Contains("Live1 is live", refusal);
         }

@@ -61,8 +61,11 @@ namespace TelteRio.Tests
                 new object[] { s.Prompt.Kind, s.Plan.Side, s.Plan.Size });
 
             ZonesView z = Coach.Zones();
-            Assert.Equal(new object[] { true, "MNQ 12-26", s.Plan.Entry, "LONG", s.Plan.OrderType, s.Plan.Size, s.Headline },
-                new object[] { z.Ok, z.Instrument, z.Entry, z.Side, z.OrderType, z.Size, z.Headline });
+            Assert.Equal(new object[] { true, "MNQ 12-26", s.Plan.Entry, "LONG", s.Plan.OrderType, s.Plan.Size, s.Headline, true },
+                new object[] { z.Ok, z.Instrument, z.Entry, z.Side, z.OrderType, z.Size, z.Headline, z.AtrBracket });
+            // Without a plan the chart sizes on its own.
+            Globals.Now = First.AddMinutes(59 + 16);
+            Assert.Equal((false, false), (Coach.Zones().HasPlan, Coach.Zones().AtrBracket));
         }
 
         [Fact]

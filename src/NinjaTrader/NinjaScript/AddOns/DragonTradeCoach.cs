@@ -35,7 +35,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 		private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 		private const string FillsHeader = "time_et,account,instrument,kind,side,qty,price,position_after,source,entry_dist_atr,regime,filters_on,filters_pass";
 		private const string TradesHeader = "entry_time_et,exit_time_et,trading_day,account,side,source,instrument,entry_price,exit_price,pnl_pts,adds_to_loser,max_qty,pnl_gross,alignment,entry_dist_atr,mae_pts,mfe_pts,regime,rules,notes";
-		private const string DailyLossNote = "ENFORCED: daily loss";
+		private const string DailyLossNote = "flattened: daily loss";
 		private const string OutcomesHeader = "entry_time,account,side,pnl_pts,mae_pts,mfe_pts,dist_atr";
 
 		private readonly object sync = new object();
@@ -186,6 +186,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 			{
 				StopMarketData();
 				Start();
+				if (WatchedFor(activeAccount) == null) { activeAccount = ""; activeFromUi = false; }
 			}
 		}
 
@@ -575,7 +576,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 			if (kind != "add") w.LastEntryEt = et;
 			if (v.Rules.Count > 0)
 			{
-				t.Rules.AddRange(v.Rules);
+				t.Rules.AddRange(v.Rules.Except(t.Rules));
 				lastAlert = string.Format(Inv, "{0:HH:mm:ss} {1}: {2}", et, w.Config.Name, v.ActionsText);
 				Print("Dragon Trade Coach shadow alert: " + lastAlert);
 			}
@@ -624,8 +625,9 @@ namespace NinjaTrader.NinjaScript.AddOns
 			if (own)
 				AppendLog("outcomes.csv", OutcomesHeader, string.Join(",", T(t.EntryEt), w.Config.Name, side, N(pts), N(t.Mae), N(t.Mfe), dist));
 			Print(string.Format(Inv, "Dragon Trade Coach: {0} {1} {2} closed {3:+0.00;-0.00}$ ({4})", w.Config.Name, side, t.Instrument.FullName, t.Realized, t.Source));
-			// Only the trader's own trades count for the day, as DayState.Rebuild counts them.
-			if (!own) return;
+			// Only the trader's own trades count for the day, as DayState.Rebuild counts them: an entry
+			// flattened because it filled while locked does not.
+			if (!own || t.Notes.Contains("ENFORCED")) return;
 			w.Day.OwnRealized += t.Realized;
 			w.Day.OnTradeClosed(new TradeRoll { Realized = t.Realized, ExitEt = exitEt }, t.MaxQty * t.PointValue);
 			Calibrate();
@@ -730,7 +732,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 			else if (w.Config.FlattenAtTarget && w.Config.Banking > 0 && day >= w.Config.Banking && open.Count > 0)
 			{
 				Print(string.Format(Inv, "Dragon Trade Coach ENFORCE: {0} day +{1:0} reached the target +{2:0}; flattened", w.Config.Name, day, w.Config.Banking));
-				foreach (OpenTrade t in open) Flatten(w, t.Instrument, "ENFORCED");
+				foreach (OpenTrade t in open) Flatten(w, t.Instrument, "flattened: target");
 			}
 		}
 
@@ -853,9 +855,10 @@ namespace NinjaTrader.NinjaScript.AddOns
 					double worst;
 					s.InPosition = true; s.PosQty = p.Qty; s.PosAvg = p.Avg; s.PosOpenPnl = input.PositionOpenPnl;
 					s.PosFullStop = Covered(active, p, out worst) >= Math.Abs(p.Qty);
-					s.PosCut = p.Avg - sd * c.CutPts;
 					s.PosWin = p.Avg + sd * c.TypicalWinPts;
 					s.PosHardPts = worst > 0 ? Math.Abs(p.Avg - worst) : Math.Round(c.StopAtr * r.Atr * 4) / 4;
+					// As the Core's: the cut never exceeds the hard stop distance.
+					s.PosCut = p.Avg - sd * (s.PosHardPts > 0 ? Math.Min(c.CutPts, s.PosHardPts) : c.CutPts);
 					s.PosHard = worst > 0 ? worst : p.Avg - sd * s.PosHardPts;
 					s.PosHardUsd = worst > 0 ? StopCoverage.RiskToStop(p.Qty, p.Avg, worst, p.PointValue) : s.PosHardPts * Math.Abs(p.Qty) * p.PointValue;
 				}
@@ -875,13 +878,13 @@ namespace NinjaTrader.NinjaScript.AddOns
 			{
 				Ok = ok, NowEt = s.NowEt, BarCloseEt = s.BarCloseEt, Regime = s.Regime, Stale = s.Stale, Turning = s.Turning,
 				InPosition = s.InPosition, Ema9 = s.Ema9, Atr = s.Atr, ZoneAtr = s.ZoneAtr, ChaseAtr = s.ChaseAtr, StopAtr = s.StopAtr,
-				AtrBracket = s.AtrBracket, RiskUsd = s.RiskUsd, TargetR = s.TargetR, Instrument = s.RegimeInstrument, Headline = s.Headline
+				RiskUsd = s.RiskUsd, TargetR = s.TargetR, Instrument = s.RegimeInstrument, Headline = s.Headline
 			};
 			if (s.Plan != null)
 			{
 				z.HasPlan = true; z.HasAtm = s.Plan.HasAtm; z.FiltersPass = s.Plan.FiltersPass; z.Entry = s.Plan.Entry;
 				z.AtmTarget = s.Plan.AtmTarget; z.AtmStop = s.Plan.AtmStop; z.AtmStopPts = s.Plan.AtmStopPts; z.Cut = s.Plan.Cut;
-				z.Size = s.Plan.Size; z.Side = s.Plan.Side; z.OrderType = s.Plan.OrderType;
+				z.Size = s.Plan.Size; z.AtrBracket = s.Plan.AtrBracket; z.Side = s.Plan.Side; z.OrderType = s.Plan.OrderType;
 			}
 			return z;
 		}
@@ -892,7 +895,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 			{
 				var loss = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
 				var bank = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
-				foreach (AccountConfig a in Enumerable.Reverse(config.Accounts)) { loss[a.Name] = a.DailyLoss; bank[a.Name] = a.Banking; }
+				foreach (AccountConfig a in Enumerable.Reverse(config.Accounts)) { loss[CoachConfig.Norm(a.Name)] = a.DailyLoss; bank[CoachConfig.Norm(a.Name)] = a.Banking; }
 				double l0 = new AccountConfig().DailyLoss, b0 = new AccountConfig().Banking;
 				return new ReportSettings
 				{
@@ -947,6 +950,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				PromptConfig p = config.Prompts;
 				p.RiskUsd = riskUsd; p.TargetR = targetR; p.MaxContracts = maxContracts; p.BracketMode = "atr";
 				Save();
+				if (baseline != null && baselineBars != null) RunBaseline(baselineBars.Bars);
 				return null;
 			}
 		}
@@ -1042,8 +1046,8 @@ namespace NinjaTrader.NinjaScript.AddOns
 				foreach (Watched w in to)
 				{
 					w.LockedUntilEt = null;
-					w.Day.LastLossExitEt = null;
-					w.Day.LastExitEt = null;
+					w.Day = new DayState();
+					w.Day.RollIfNeeded(NowEt());
 					w.LastEntryEt = null;
 				}
 				return null;
