@@ -4,8 +4,8 @@
  * orders (time_et,account,name,action,type,qty,price). Bars before the first order are history;
  * the coach is created and moved through SetDefaults, Configure and Active as NinjaTrader does;
  * the remaining bars are played in order and each order is submitted at its time through its
- * account; then the add-on is terminated. What it shows is what the coach prints and the files it
- * writes under the data folder.
+ * account, before the first bar that closes after it; then the add-on is terminated. What it shows
+ * is what the coach prints and the files it writes under the data folder.
  */
 using System;
 using System.Collections.Generic;
@@ -47,13 +47,15 @@ namespace TelteRio.Host
             coach.SetState(State.Configure);
             coach.SetState(State.Active);
 
+            // Each order goes in before the first bar that closes after its time, so it fills at the
+            // last price before it.
             int o = 0;
-            for (; next < bars.Count; next++)
+            for (; next <= bars.Count; next++)
             {
-                Load(instrument, bars[next], true);
-                DateTime until = next + 1 < bars.Count ? Time(bars[next + 1][0]) : DateTime.MaxValue;
-                for (; o < orders.Count && Time(orders[o][0]) < until; o++)
+                DateTime close = next < bars.Count ? Time(bars[next][0]) : DateTime.MaxValue;
+                for (; o < orders.Count && Time(orders[o][0]) < close; o++)
                     Submit(instrument, orders[o]);
+                if (next < bars.Count) Load(instrument, bars[next], true);
             }
             coach.SetState(State.Terminated);
             Console.WriteLine("Files under " + coach.DataDir + ":");
