@@ -598,8 +598,9 @@ namespace NinjaTrader.NinjaScript.AddOns
                 : (!string.IsNullOrEmpty(s.ActiveAccount) && limitAcct.Items.Contains(s.ActiveAccount))
                     ? s.ActiveAccount
                     : (s.Accounts.Count > 0 ? s.Accounts[0].Name : AllAccounts);
-            // Fills the boxes on the first build only; later rebuilds keep whatever is typed.
-            if (!limitsLoaded) { LoadLimits(); limitsLoaded = true; }
+            // Fills the boxes on the first build with accounts only; later rebuilds keep whatever
+            // is typed.
+            if (!limitsLoaded && s.Accounts.Count > 0) { LoadLimits(); limitsLoaded = true; }
         }
 
         private void LoadLimits()
@@ -612,8 +613,8 @@ namespace NinjaTrader.NinjaScript.AddOns
             // A pick with no matching row, including 'All accounts', falls back to the first
             // account's numbers.
             var row = s.Accounts.FirstOrDefault(a => a.Name == pick) ?? s.Accounts[0];
-            lossBox.Text = row.Limit.ToString("0.##");
-            targetBox.Text = row.Banking.ToString("0.##");
+            lossBox.Text = row.Limit.ToString("0.##", CultureInfo.InvariantCulture);
+            targetBox.Text = row.Banking.ToString("0.##", CultureInfo.InvariantCulture);
             // For 'All accounts' a box is ticked only when every account has that option on, so a
             // mixed set shows unticked.
             enforceBox.IsChecked = pick == AllAccounts
@@ -777,8 +778,8 @@ namespace NinjaTrader.NinjaScript.AddOns
                 {
                     // Filter boxes take config's levels once, like the other boxes, and then stay
                     // editable.
-                    vrocBox.Text = s.CfgVrocMax.ToString("0.##");
-                    adxBox.Text = s.CfgAdxMin.ToString("0.##");
+                    vrocBox.Text = s.CfgVrocMax.ToString("0.##", CultureInfo.InvariantCulture);
+                    adxBox.Text = s.CfgAdxMin.ToString("0.##", CultureInfo.InvariantCulture);
                     filtLoaded = true;
                 }
                 // Selects the active account in the top combo after any refill.
@@ -787,8 +788,8 @@ namespace NinjaTrader.NinjaScript.AddOns
                 calib.Text = s.CalibrationLine;
                 if (!bracketLoaded)   // boxes reflect config once, then stay editable
                 {
-                    riskBox.Text = s.CfgRiskUsd.ToString("0.##");
-                    rrBox.Text = s.TargetR.ToString("0.##");
+                    riskBox.Text = s.CfgRiskUsd.ToString("0.##", CultureInfo.InvariantCulture);
+                    rrBox.Text = s.TargetR.ToString("0.##", CultureInfo.InvariantCulture);
                     maxBox.Text = s.MaxContracts.ToString();
                     // The note appears only when the snapshot reports a bracket that is not
                     // ATR-based.
