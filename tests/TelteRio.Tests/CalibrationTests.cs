@@ -83,9 +83,9 @@ namespace TelteRio.Tests
         }
 
         // Four days of 06:00-16:00 1m bars: a trend (up, down, up, down) with a sine wave on it.
-        static List<Bar1> Days(double slope, double amp, int period)
+        static List<OhlcvBar> Days(double slope, double amp, int period)
         {
-            var b1 = new List<Bar1>();
+            var b1 = new List<OhlcvBar>();
             for (int d = 0; d < 4; d++)
                 b1.AddRange(TestData.Bars(TestData.Mon.Date.AddDays(d).AddHours(6).AddMinutes(1), 600, 1,
                     i => 20000 + (d % 2 == 0 ? 1 : -1) * slope * i + amp * Math.Sin(2 * Math.PI * i / period)));

@@ -44,7 +44,7 @@ namespace TelteRio.Tests
         [Fact]
         public void SeveralDaysOfHistory_GiveTheBaselineOfTheConfiguredDays()
         {
-            var days = new List<List<Bar1>>();
+            var days = new List<List<OhlcvBar>>();
             for (int d = 3; d >= 1; d--)
             {
                 DateTime first = Day.AddDays(-d).AddHours(9).AddMinutes(31);

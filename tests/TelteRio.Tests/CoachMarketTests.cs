@@ -22,24 +22,24 @@ namespace TelteRio.Tests
         private static double Up(int i) { return 20000 + 2 * i; }
 
         // 09:31-10:30 rising as history: twelve 5m bars, the last closing at 10:30.
-        private List<Bar1> Rise()
+        private List<OhlcvBar> Rise()
         {
             History(First, 60, Up);
             return TestData.Bars(First, 60, 1, Up);
         }
 
-        private static RegimeSnapshot Engine(List<Bar1> oneMinute)
+        private static RegimeSnapshot Engine(List<OhlcvBar> oneMinute)
         {
             return TestData.Regime(MarketBaseline.To5m(oneMinute)).Last;
         }
 
-        private List<Bar1> PlayUp(int from, int to, List<Bar1> into)
+        private List<OhlcvBar> PlayUp(int from, int to, List<OhlcvBar> into)
         {
             for (int i = from; i < to; i++)
             {
                 double p = Up(i);
                 Play(First.AddMinutes(i), p);
-                into.Add(new Bar1 { CloseEt = First.AddMinutes(i), O = p, H = p + 0.5, L = p - 0.5, C = p });
+                into.Add(new OhlcvBar { CloseEt = First.AddMinutes(i), O = p, H = p + 0.5, L = p - 0.5, C = p });
             }
             return into;
         }
@@ -89,7 +89,7 @@ namespace TelteRio.Tests
         [Fact]
         public void LiveBars_AddEachFiveMinuteBarAsItCloses()
         {
-            List<Bar1> bars = Rise();
+            List<OhlcvBar> bars = Rise();
             Start();
             PlayUp(60, 64, bars);
             CoachSnapshot s = Coach.Snapshot();
@@ -107,7 +107,7 @@ namespace TelteRio.Tests
             Rise();
             Start();
             // 11:31-11:35: the first 5m bar after the gap is the engine's first bar again.
-            RegimeSnapshot r = Engine(PlayUp(120, 125, new List<Bar1>()));
+            RegimeSnapshot r = Engine(PlayUp(120, 125, new List<OhlcvBar>()));
             CoachSnapshot s = Coach.Snapshot();
             Assert.Equal(new object[] { RegimeState.Warmup, First.AddMinutes(124), r.Ema9, r.Atr },
                 new object[] { s.Regime, s.BarCloseEt, s.Ema9, s.Atr });

@@ -118,7 +118,7 @@ namespace TelteRio.Tests
             DateTime t = new DateTime(2025, 3, 3, 17, 59, 0);
             d.RollIfNeeded(t);
             Assert.Equal(t.Date, d.TradingDay);
-            d.OnTradeClosed(new TradeRoll { Realized = -50, ExitEt = t }, 20);
+            d.OnTradeClosed(new ClosedTrade { Realized = -50, ExitEt = t }, 20);
             d.DayEvents.Add("R2");
             d.RollIfNeeded(t.AddSeconds(59));
             Assert.Equal(new object[] { 1, 1, (double?)-50, 20.0 }, new object[] { d.Trades, d.Losses, d.LastTradeResult, d.LastTradeDollarsPerPoint });

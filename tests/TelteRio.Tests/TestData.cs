@@ -23,19 +23,19 @@ namespace TelteRio.Tests
         public static readonly DateTime Mon = new DateTime(2025, 3, 3, 9, 30, 0);
 
         // n bars of the given length; bar i closes at close(i) with a 1-point range around it.
-        public static List<Bar1> Bars(DateTime first, int n, int minutes, Func<int, double> close)
+        public static List<OhlcvBar> Bars(DateTime first, int n, int minutes, Func<int, double> close)
         {
-            var b = new List<Bar1>();
+            var b = new List<OhlcvBar>();
             for (int i = 0; i < n; i++)
             {
                 double c = close(i), o = i == 0 ? c : close(i - 1);
-                b.Add(new Bar1 { CloseEt = first.AddMinutes(i * minutes), O = o, C = c,
+                b.Add(new OhlcvBar { CloseEt = first.AddMinutes(i * minutes), O = o, C = c,
                     H = Math.Max(o, c) + 0.5, L = Math.Min(o, c) - 0.5, V = 1000 + 10 * i });
             }
             return b;
         }
 
-        public static RegimeEngine Regime(IEnumerable<Bar1> bars, RegimeEngine e = null)
+        public static RegimeEngine Regime(IEnumerable<OhlcvBar> bars, RegimeEngine e = null)
         {
             e = e ?? new RegimeEngine();
             foreach (var b in bars) e.AddBar(b.CloseEt, b.O, b.H, b.L, b.C, b.V);

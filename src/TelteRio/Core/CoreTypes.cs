@@ -9,7 +9,7 @@ namespace TelteRio.Core
     public enum PromptKind { NoData, SitOut, InPosition, Chasing, Wait, PullbackLong, PullbackShort, AtEma, DeepPullback, Turning, StepBack, CoolDown, Filtered }
 
     /// <summary>One bar: ET close time plus open, high, low, close and volume.</summary>
-    public struct Bar1 { public DateTime CloseEt; public double O, H, L, C, V; }
+    public struct OhlcvBar { public DateTime CloseEt; public double O, H, L, C, V; }
 
     /// <summary>Regime states.</summary>
     public enum RegimeState { Warmup, LongsOk, ShortsOk, Flat }

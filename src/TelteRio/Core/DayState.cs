@@ -112,7 +112,7 @@ namespace TelteRio.Core
                 double dpp = f[6].StartsWith("MNQ") ? 2 : f[6].StartsWith("NQ") ? 20 :
                              f[6].StartsWith("MES") ? 5 : f[6].StartsWith("ES") ? 50 : 0;
                 d.OwnRealized += pnl;
-                d.OnTradeClosed(new TradeRoll { Realized = pnl, ExitEt = exit }, contracts * dpp);
+                d.OnTradeClosed(new ClosedTrade { Realized = pnl, ExitEt = exit }, contracts * dpp);
             }
             return byInst;
         }
@@ -121,7 +121,7 @@ namespace TelteRio.Core
         /// Shared by Rebuild and live trade closes. It records the last result and size that the R5
         /// fallback compares against.
         /// </summary>
-        public void OnTradeClosed(TradeRoll t, double dollarsPerPoint)
+        public void OnTradeClosed(ClosedTrade t, double dollarsPerPoint)
         {
             Trades++;
             LastTradeResult = t.Realized;

@@ -60,9 +60,9 @@ namespace TelteRio.Core
     public static class MarketBaseline
     {
         /// <summary>1m -> 5m by RTH close alignment (09:30/09:35/... ET): 5m bars then close on trader-familiar marks. OHLCV aggregation.</summary>
-        public static List<Bar1> To5m(IList<Bar1> b1)
+        public static List<OhlcvBar> To5m(IList<OhlcvBar> b1)
         {
-            var outb = new List<Bar1>();
+            var outb = new List<OhlcvBar>();
             foreach (var b in b1)
             {
                 // Each 1m bar is stamped with the 5m mark at or after its close: a 09:31 close
@@ -77,17 +77,17 @@ namespace TelteRio.Core
                     var last = outb[outb.Count - 1];
                     if (b.H > last.H) last.H = b.H;
                     if (b.L < last.L) last.L = b.L;
-                    // The modified copy is written back so the update persists if Bar1 is a value
+                    // The modified copy is written back so the update persists if OhlcvBar is a value
                     // type; the open stays from the first 1m bar and the close comes from the
                     // latest.
                     last.C = b.C; last.V += b.V; outb[outb.Count - 1] = last;
                 }
-                else outb.Add(new Bar1 { CloseEt = mark, O = b.O, H = b.H, L = b.L, C = b.C, V = b.V });
+                else outb.Add(new OhlcvBar { CloseEt = mark, O = b.O, H = b.H, L = b.L, C = b.C, V = b.V });
             }
             return outb;
         }
 
-        public static BaselineResult Run(IList<Bar1> b1, BaselineSettings s)
+        public static BaselineResult Run(IList<OhlcvBar> b1, BaselineSettings s)
         {
             bool atr = s.StopAtr > 0;
             // Set before the early return so even an empty result carries the break-even rate; in

@@ -369,9 +369,9 @@ namespace NinjaTrader.NinjaScript.AddOns
 
 		private void RunBaseline(Bars b)
 		{
-			var bars = new List<Bar1>();
+			var bars = new List<OhlcvBar>();
 			for (int i = 0; b != null && i < b.Count; i++)
-				bars.Add(new Bar1 { CloseEt = ToEt(b.GetTime(i)), O = b.GetOpen(i), H = b.GetHigh(i), L = b.GetLow(i), C = b.GetClose(i), V = b.GetVolume(i) });
+				bars.Add(new OhlcvBar { CloseEt = ToEt(b.GetTime(i)), O = b.GetOpen(i), H = b.GetHigh(i), L = b.GetLow(i), C = b.GetClose(i), V = b.GetVolume(i) });
 			PromptConfig p = config.Prompts;
 			BaselineSettings s = Baseline();
 			baseline = MarketBaseline.Run(bars, s);
@@ -629,7 +629,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 			// flattened because it filled while locked does not.
 			if (!own || t.Notes.Contains("ENFORCED")) return;
 			w.Day.OwnRealized += t.Realized;
-			w.Day.OnTradeClosed(new TradeRoll { Realized = t.Realized, ExitEt = exitEt }, t.MaxQty * t.PointValue);
+			w.Day.OnTradeClosed(new ClosedTrade { Realized = t.Realized, ExitEt = exitEt }, t.MaxQty * t.PointValue);
 			Calibrate();
 		}
 

@@ -5,5 +5,5 @@ using System;
 
 namespace TelteRio.Core
 {
-    public struct TradeRoll { public double Realized; public DateTime ExitEt; }
+    public struct ClosedTrade { public double Realized; public DateTime ExitEt; }
 }
