@@ -198,21 +198,21 @@ namespace TelteRio.Core
             if (root.TryGetValue("rules", out r) && r is System.Collections.Generic.Dictionary<string, object>)
             {
                 var d = (System.Collections.Generic.Dictionary<string, object>)r;
-                var x = c.Rules;
+                var rules = c.Rules;
                 // Fractional values are clamped first and then truncated by the cast, so 2.7
                 // becomes 2.
-                x.MaxAddsToLoser = (int)Clamp(Num(d, "maxAddsToLoser", x.MaxAddsToLoser), 0, 10, "maxAddsToLoser", warnings);
-                x.AddRequiresStop = Bool(d, "addRequiresStop", x.AddRequiresStop);
-                x.StopGraceSeconds = Clamp(Num(d, "stopGraceSeconds", x.StopGraceSeconds), 0, 30, "stopGraceSeconds", warnings);
-                x.NoStopSeconds = Clamp(Num(d, "noStopSeconds", x.NoStopSeconds), 1, 600, "noStopSeconds", warnings);
-                x.RevengeSeconds = Clamp(Num(d, "revengeSeconds", x.RevengeSeconds), 0, 3600, "revengeSeconds", warnings);
+                rules.MaxAddsToLoser = (int)Clamp(Num(d, "maxAddsToLoser", rules.MaxAddsToLoser), 0, 10, "maxAddsToLoser", warnings);
+                rules.AddRequiresStop = Bool(d, "addRequiresStop", rules.AddRequiresStop);
+                rules.StopGraceSeconds = Clamp(Num(d, "stopGraceSeconds", rules.StopGraceSeconds), 0, 30, "stopGraceSeconds", warnings);
+                rules.NoStopSeconds = Clamp(Num(d, "noStopSeconds", rules.NoStopSeconds), 1, 600, "noStopSeconds", warnings);
+                rules.RevengeSeconds = Clamp(Num(d, "revengeSeconds", rules.RevengeSeconds), 0, 3600, "revengeSeconds", warnings);
                 // When windowStart is absent, the literal "06:00" is parsed, giving 360. The
                 // RuleConfig value is used only when the text is present but malformed. windowEnd
                 // behaves the same way with "16:00", giving 960.
-                x.WindowStartMin = ParseHhmm(Str(d, "windowStart", "06:00"), x.WindowStartMin, warnings);
-                x.WindowEndMin = ParseHhmm(Str(d, "windowEnd", "16:00"), x.WindowEndMin, warnings);
-                x.R9Enabled = Bool(d, "r9Enabled", x.R9Enabled);
-                x.ScalpCooldownMinutes = Clamp(Num(d, "scalpCooldownMinutes", x.ScalpCooldownMinutes), 0, 120, "scalpCooldownMinutes", warnings);
+                rules.WindowStartMin = ParseHhmm(Str(d, "windowStart", "06:00"), rules.WindowStartMin, warnings);
+                rules.WindowEndMin = ParseHhmm(Str(d, "windowEnd", "16:00"), rules.WindowEndMin, warnings);
+                rules.R9Enabled = Bool(d, "r9Enabled", rules.R9Enabled);
+                rules.ScalpCooldownMinutes = Clamp(Num(d, "scalpCooldownMinutes", rules.ScalpCooldownMinutes), 0, 120, "scalpCooldownMinutes", warnings);
                 object lv;
                 // Levels are merged into the existing dictionary: keys not in the file keep their
                 // values, and listed keys overwrite.
@@ -223,7 +223,7 @@ namespace TelteRio.Core
                         // Only these four exact, case-sensitive spellings are stored. A non-string
                         // value arrives as null and shows in the warning as an empty level.
                         if (s == "Off" || s == "Notify" || s == "Confirm" || s == "Block")
-                            x.Levels[kv.Key] = s;
+                            rules.Levels[kv.Key] = s;
                         else warnings.Add("Ignored level '" + s + "' for " + kv.Key);
                     }
             }
@@ -293,33 +293,33 @@ namespace TelteRio.Core
             if (root.TryGetValue("prompts", out p) && p is System.Collections.Generic.Dictionary<string, object>)
             {
                 var d = (System.Collections.Generic.Dictionary<string, object>)p;
-                var t = c.Prompts;
-                t.ExtendedAtr = Clamp(Num(d, "extendedAtr", t.ExtendedAtr), 0.05, 5, "extendedAtr", warnings);
+                var prompts = c.Prompts;
+                prompts.ExtendedAtr = Clamp(Num(d, "extendedAtr", prompts.ExtendedAtr), 0.05, 5, "extendedAtr", warnings);
                 // Must follow the extendedAtr line, because its lower bound is the value just
                 // stored, so chaseAtr is never below extendedAtr. Example: extendedAtr 1.5 and
                 // chaseAtr 1.0 give chaseAtr 1.5 with a warning.
-                t.ChaseAtr = Clamp(Num(d, "chaseAtr", t.ChaseAtr), t.ExtendedAtr, 10, "chaseAtr", warnings);
-                t.StepBackStreak = (int)Clamp(Num(d, "stepBackStreak", t.StepBackStreak), 0, 20, "stepBackStreak", warnings);
-                t.StepBackMinutes = Clamp(Num(d, "stepBackMinutes", t.StepBackMinutes), 0, 240, "stepBackMinutes", warnings);
-                t.StreakNote = Str(d, "streakNote", t.StreakNote);
-                t.DeepAtr = Clamp(Num(d, "deepAtr", t.DeepAtr), 0.1, 5, "deepAtr", warnings);
-                t.DeepNote = Str(d, "deepNote", t.DeepNote);
-                t.TurningMinutes = Clamp(Num(d, "turningMinutes", t.TurningMinutes), 0, 600, "turningMinutes", warnings);
-                t.TurningNote = Str(d, "turningNote", t.TurningNote);
-                string plan = Str(d, "turningPlan", t.TurningPlan);
-                if (plan == "counter" || plan == "resume") t.TurningPlan = plan; else warnings.Add("prompts.turningPlan must be \"counter\" or \"resume\"");
-                t.SitOutAfterLossSec = Clamp(Num(d, "sitOutAfterLossSec", t.SitOutAfterLossSec), 0, 3600, "sitOutAfterLossSec", warnings);
+                prompts.ChaseAtr = Clamp(Num(d, "chaseAtr", prompts.ChaseAtr), prompts.ExtendedAtr, 10, "chaseAtr", warnings);
+                prompts.StepBackStreak = (int)Clamp(Num(d, "stepBackStreak", prompts.StepBackStreak), 0, 20, "stepBackStreak", warnings);
+                prompts.StepBackMinutes = Clamp(Num(d, "stepBackMinutes", prompts.StepBackMinutes), 0, 240, "stepBackMinutes", warnings);
+                prompts.StreakNote = Str(d, "streakNote", prompts.StreakNote);
+                prompts.DeepAtr = Clamp(Num(d, "deepAtr", prompts.DeepAtr), 0.1, 5, "deepAtr", warnings);
+                prompts.DeepNote = Str(d, "deepNote", prompts.DeepNote);
+                prompts.TurningMinutes = Clamp(Num(d, "turningMinutes", prompts.TurningMinutes), 0, 600, "turningMinutes", warnings);
+                prompts.TurningNote = Str(d, "turningNote", prompts.TurningNote);
+                string plan = Str(d, "turningPlan", prompts.TurningPlan);
+                if (plan == "counter" || plan == "resume") prompts.TurningPlan = plan; else warnings.Add("prompts.turningPlan must be \"counter\" or \"resume\"");
+                prompts.SitOutAfterLossSec = Clamp(Num(d, "sitOutAfterLossSec", prompts.SitOutAfterLossSec), 0, 3600, "sitOutAfterLossSec", warnings);
                 // Kept between 0.1 and 1.0, so an entry of 50 becomes 1.0 with a warning.
-                t.SitOutDayLossPct = Clamp(Num(d, "sitOutDayLossPct", t.SitOutDayLossPct), 0.1, 1.0, "sitOutDayLossPct", warnings);
-                t.HysteresisAtr = Clamp(Num(d, "hysteresisAtr", t.HysteresisAtr), 0, 0.5, "hysteresisAtr", warnings);
-                t.CutPts = Clamp(Num(d, "cutPts", t.CutPts), 0.25, 200, "cutPts", warnings);
-                t.TypicalWinPts = Clamp(Num(d, "typicalWinPts", t.TypicalWinPts), 0.25, 500, "typicalWinPts", warnings);
-                t.EntryAtr = Clamp(Num(d, "entryAtr", t.EntryAtr), 0, 1, "entryAtr", warnings);
-                t.StopAtr = Clamp(Num(d, "stopAtr", t.StopAtr), 0, 3, "stopAtr", warnings);
-                t.Sounds = Bool(d, "sounds", t.Sounds);
-                t.ChaseNote = Str(d, "chaseNote", t.ChaseNote);
-                t.StretchNote = Str(d, "stretchNote", t.StretchNote);
-                t.ZoneNote = Str(d, "zoneNote", t.ZoneNote);
+                prompts.SitOutDayLossPct = Clamp(Num(d, "sitOutDayLossPct", prompts.SitOutDayLossPct), 0.1, 1.0, "sitOutDayLossPct", warnings);
+                prompts.HysteresisAtr = Clamp(Num(d, "hysteresisAtr", prompts.HysteresisAtr), 0, 0.5, "hysteresisAtr", warnings);
+                prompts.CutPts = Clamp(Num(d, "cutPts", prompts.CutPts), 0.25, 200, "cutPts", warnings);
+                prompts.TypicalWinPts = Clamp(Num(d, "typicalWinPts", prompts.TypicalWinPts), 0.25, 500, "typicalWinPts", warnings);
+                prompts.EntryAtr = Clamp(Num(d, "entryAtr", prompts.EntryAtr), 0, 1, "entryAtr", warnings);
+                prompts.StopAtr = Clamp(Num(d, "stopAtr", prompts.StopAtr), 0, 3, "stopAtr", warnings);
+                prompts.Sounds = Bool(d, "sounds", prompts.Sounds);
+                prompts.ChaseNote = Str(d, "chaseNote", prompts.ChaseNote);
+                prompts.StretchNote = Str(d, "stretchNote", prompts.StretchNote);
+                prompts.ZoneNote = Str(d, "zoneNote", prompts.ZoneNote);
                 object tp, th;
                 // targetHit is read only when targetPts is an array; otherwise both arrays keep
                 // their current values.
@@ -336,8 +336,8 @@ namespace TelteRio.Core
                     string[] hit = d.TryGetValue("targetHit", out th) && th is System.Collections.Generic.List<object>
                         ? System.Linq.Enumerable.ToArray(System.Linq.Enumerable.OfType<string>((System.Collections.Generic.List<object>)th))
                         : new string[0];
-                    t.TargetPts = pts;
-                    t.TargetHit = hit;
+                    prompts.TargetPts = pts;
+                    prompts.TargetHit = hit;
                     // Both arrays are stored even when their lengths differ; this check only
                     // warns.
                     if (hit.Length != pts.Length)

@@ -217,12 +217,12 @@ namespace TelteRio.Core
         // not already present, so they never double count.
         public static List<ReportTrade> Load(string baseDir, List<string> problems)
         {
-            // dist and fil are filled from the fills logs first, keyed by Key. The trades pass
+            // dist and filters are filled from the fills logs first, keyed by Key. The trades pass
             // then looks up each trade's entry distance and filter state by the same key.
             var trades = new List<ReportTrade>();
             string logs = Path.Combine(baseDir, "logs");
             var dist = new Dictionary<string, double>();
-            var fil = new Dictionary<string, string[]>();
+            var filters = new Dictionary<string, string[]>();
 
             if (Directory.Exists(logs))
             {
@@ -244,7 +244,7 @@ namespace TelteRio.Core
                         // Filter state is stored only when the file has a filters_on column.
                         // Without it, the trade later gets a null FiltersOn.
                         if (r.ContainsKey("filters_on"))
-                            fil[k] = new string[] { G(r, "filters_on"), G(r, "filters_pass") };
+                            filters[k] = new string[] { G(r, "filters_on"), G(r, "filters_pass") };
                     }
                     } catch (Exception e) { problems.Add(Path.GetFileName(p) + ": " + e.Message); }
                 }
@@ -256,12 +256,12 @@ namespace TelteRio.Core
                         // Rows marked as seeded, either by the seeded flag or by source, are left
                         // out of the report.
                         if (G(r, "seeded") == "1" || G(r, "source") == "seeded") continue;
-                        DateTime e1, x1;
+                        DateTime entry, exit;
                         // Both entry and exit times must parse, or the row is skipped.
-                        if (!(TryTime(G(r, "entry_time_et"), out e1) && TryTime(G(r, "exit_time_et"), out x1))) continue;
+                        if (!(TryTime(G(r, "entry_time_et"), out entry) && TryTime(G(r, "exit_time_et"), out exit))) continue;
                         string acct = Acct(G(r, "account"));
                         var t = new ReportTrade();
-                        t.Entry = e1; t.Exit = x1; t.Account = acct;
+                        t.Entry = entry; t.Exit = exit; t.Account = acct;
                         // Only the first space-separated token of the instrument is kept.
                         t.Instrument = G(r, "instrument").Split(new char[] { ' ' })[0];
                         t.Side = G(r, "side").ToUpperInvariant();
@@ -269,7 +269,7 @@ namespace TelteRio.Core
                         t.MaxQty = (int)D(G(r, "max_qty"));
                         t.AddsToLoser = (int)D(G(r, "adds_to_loser"));
                         t.Align = G(r, "alignment");
-                        string k = Key(e1, acct);
+                        string k = Key(entry, acct);
                         double d;
                         // Dist stays null when no entry fill matched this entry second and
                         // account.
@@ -280,8 +280,8 @@ namespace TelteRio.Core
                         // FiltersOn is null when no fill matched, while FiltersPass falls back to
                         // "". Trades with no recorded filters can therefore be told apart from
                         // trades whose filters were off.
-                        t.FiltersOn = fil.TryGetValue(k, out f) ? f[0] : null;
-                        t.FiltersPass = fil.TryGetValue(k, out f) ? f[1] : "";
+                        t.FiltersOn = filters.TryGetValue(k, out f) ? f[0] : null;
+                        t.FiltersPass = filters.TryGetValue(k, out f) ? f[1] : "";
                         trades.Add(t);
                     }
                     } catch (Exception e) { problems.Add(Path.GetFileName(p) + ": " + e.Message); }
@@ -305,10 +305,10 @@ namespace TelteRio.Core
                         DateTime e, x;
                         if (!(TryTime(G(r, "entry_time_et"), out e) && TryTime(G(r, "exit_time_et"), out x))) continue;
                         string acct = Acct(G(r, "account"));
-                        DateTime f0;
+                        DateTime firstLogged;
                         // A history row at or after the account's first logged entry is skipped,
                         // because the logs already cover that period.
-                        if (covered.TryGetValue(acct, out f0) && e >= f0) continue;
+                        if (covered.TryGetValue(acct, out firstLogged) && e >= firstLogged) continue;
                         // A history row within 3 seconds of a logged entry on the same account is
                         // taken to be that trade, and is skipped.
                         if (inLogs.Any(o => string.Equals(o.Account, acct, StringComparison.OrdinalIgnoreCase)
@@ -484,8 +484,7 @@ namespace TelteRio.Core
         {
             // Rounds to whole dollars with thousands separators and puts the minus sign before the
             // dollar sign. -1234.6 gives "-$1,235".
-            string a = "$" + Math.Abs(v).ToString("#,0", Inv);
-            return (v < 0 ? "-" : "") + a;
+            return (v < 0 ? "-" : "") + "$" + Math.Abs(v).ToString("#,0", Inv);
         }
 
         public static string Signed(double v)

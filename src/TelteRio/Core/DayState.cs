@@ -72,7 +72,7 @@ namespace TelteRio.Core
                 // f[12] exists. The header row is also skipped.
                 if (f.Length < 13) continue;
                 if (f[0] == "entry_time_et") continue;
-                if (f.Length > 19 && f[19].Contains("ENFORCED")) continue;   // SafetyNet flat-must
+                if (f.Length > 19 && f[19].Contains("ENFORCED")) continue;   // rows of an enforce-mode flatten
                 string src = f[5];
                 // Only these three sources count toward the day; any other source value is
                 // ignored.

@@ -89,10 +89,10 @@ namespace TelteRio.Core
 
         public static BaselineResult Run(IList<OhlcvBar> b1, BaselineSettings s)
         {
-            bool atr = s.StopAtr > 0;
+            bool atrBracket = s.StopAtr > 0;
             // Set before the early return so even an empty result carries the break-even rate; in
             // ATR mode it depends only on TargetR, and 1.0 gives 50%.
-            var res = new BaselineResult { BreakevenWin = atr ? 1.0 / (1 + s.TargetR) : s.StopPts / (s.StopPts + s.TargetPts) };
+            var res = new BaselineResult { BreakevenWin = atrBracket ? 1.0 / (1 + s.TargetR) : s.StopPts / (s.StopPts + s.TargetPts) };
             // Fewer than 500 1m bars returns zero counts; 500 or more also guarantees that b5 is
             // non-empty for the split below.
             if (b1 == null || b1.Count < 500) return res;
@@ -163,7 +163,7 @@ namespace TelteRio.Core
                 double stopPts = s.StopPts, tgtPts = s.TargetPts;
                 // The ATR bracket is rounded to whole ticks and never falls below one tick:
                 // StopAtr 1.5 with ATR 8 gives a 12-point stop, and TargetR 1.0 a 12-point target.
-                if (atr) { stopPts = Math.Max(s.Tick, Math.Round(s.StopAtr * atrv / s.Tick) * s.Tick); tgtPts = Math.Max(s.Tick, Math.Round(stopPts * s.TargetR / s.Tick) * s.Tick); }
+                if (atrBracket) { stopPts = Math.Max(s.Tick, Math.Round(s.StopAtr * atrv / s.Tick) * s.Tick); tgtPts = Math.Max(s.Tick, Math.Round(stopPts * s.TargetR / s.Tick) * s.Tick); }
 
                 // no evaluation until after the 5m bar has closed
                 while (j < b1.Count && b1[j].CloseEt <= t) j++;

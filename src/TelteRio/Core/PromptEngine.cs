@@ -250,10 +250,10 @@ namespace TelteRio.Core
             // that up to 1.5, and Chasing beyond 1.5; up = -0.9 gives Wait on the SHORT side.
             if (mag <= c.ExtendedAtr) { p.Kind = PromptKind.AtEma; p.Text = TextFor(PromptKind.AtEma, "", i, c); return p; }
             p.Side = near;
-            string wz = ZoneText(near, i, c);
-            if (mag > c.ChaseAtr) { p.Kind = PromptKind.Chasing; p.Text = "DON'T CHASE " + near + " - " + wz + ". " + where + "  " + c.ChaseNote; return p; }
+            string zone = ZoneText(near, i, c);
+            if (mag > c.ChaseAtr) { p.Kind = PromptKind.Chasing; p.Text = "DON'T CHASE " + near + " - " + zone + ". " + where + "  " + c.ChaseNote; return p; }
             p.Kind = PromptKind.Wait;
-            p.Text = "WAIT - " + wz + ". " + where + "  " + c.StretchNote;
+            p.Text = "WAIT - " + zone + ". " + where + "  " + c.StretchNote;
             return p;
         }
 
@@ -383,31 +383,31 @@ namespace TelteRio.Core
             bool flat = i.Regime == RegimeState.Flat;
             string turning = TurningSide(i, c);
             bool follow = c.TurningPlan != "resume";
-            bool up;
+            bool isLong;
             if (turning != null)
-                up = follow ? turning == "SHORT" : turning == "LONG";
+                isLong = follow ? turning == "SHORT" : turning == "LONG";
             else if (!flat)
-                up = i.Regime == RegimeState.LongsOk;
+                isLong = i.Regime == RegimeState.LongsOk;
             else
             {
                 double upAtr = (i.Price - i.Ema9) / i.Atr;
                 string cameFrom = i.PrevPlanSide.Length > 0 ? i.PrevPlanSide : i.CameFromSide;
                 // The same carried-side rule as PlanSide: a carried side holds until price is more
                 // than ExtendedAtr ATRs past EMA9 against it.
-                if (cameFrom == "LONG" && upAtr >= -c.ExtendedAtr) up = true;
-                else if (cameFrom == "SHORT" && upAtr <= c.ExtendedAtr) up = false;
-                else up = i.Price >= i.Ema9; // carried side wore off: legacy fallback
+                if (cameFrom == "LONG" && upAtr >= -c.ExtendedAtr) isLong = true;
+                else if (cameFrom == "SHORT" && upAtr <= c.ExtendedAtr) isLong = false;
+                else isLong = i.Price >= i.Ema9; // carried side wore off: price vs EMA9
             }
             // sd is +1 for longs and -1 for shorts; every price below is EMA9 or Entry plus sd
             // times a distance.
-            int sd = up ? 1 : -1;
+            int sd = isLong ? 1 : -1;
             var plan = new PlanInfo();
             plan.Turning = turning != null;
-            plan.Side = up ? "LONG" : "SHORT";
+            plan.Side = isLong ? "LONG" : "SHORT";
             // In a flat regime the text says whether price is on the plan's side of EMA9 or has
             // just broken through it.
             plan.Why = flat
-                ? (up ? (i.Price >= i.Ema9 ? "Regime FLAT - price above EMA9, buy the dip back to it"
+                ? (isLong ? (i.Price >= i.Ema9 ? "Regime FLAT - price above EMA9, buy the dip back to it"
                                            : "Regime FLAT - EMA9 support just broke; long again only if price reclaims it")
                       : (i.Price <= i.Ema9 ? "Regime FLAT - price below EMA9, sell the rally back to it"
                                            : "Regime FLAT - EMA9 resistance just broke; short again only if price loses it"))
@@ -428,12 +428,12 @@ namespace TelteRio.Core
             plan.ZoneEdge = Tick(i.Ema9 + sd * c.ExtendedAtr * i.Atr);
             // Continuing: price 20008 gives away = 6, a limit 6 points below; price 19995 gives
             // -7, so the long needs a buy stop 7 points above price.
-            double away = up ? i.Price - plan.Entry : plan.Entry - i.Price;   // signed: + = limit, - = stop
+            double away = isLong ? i.Price - plan.Entry : plan.Entry - i.Price;   // signed: + = limit, - = stop
             if (away < 0) plan.OrderType = "STOP";
             plan.Away = Math.Abs(away);
             // Deep is true when price sits more than DeepAtr ATRs beyond EMA9 against the plan's
             // side.
-            plan.Deep = (up ? i.Ema9 - i.Price : i.Price - i.Ema9) / i.Atr > c.DeepAtr;
+            plan.Deep = (isLong ? i.Ema9 - i.Price : i.Price - i.Ema9) / i.Atr > c.DeepAtr;
             plan.Checks = Checks(i, c, plan.Side, plan.OrderType == "STOP");
             // FiltersPass starts true, and any failing check that is switched on clears it;
             // Evaluate reads it to turn a prompt into Filtered.
@@ -446,8 +446,8 @@ namespace TelteRio.Core
             plan.WinPts = c.TypicalWinPts;
             plan.Win = plan.Entry + sd * plan.WinPts;
 
-            // Priority: BracketMode "atr" overrides fixed ticks when stop_atr > 0.
-            // Fixed-tick path retained for backward compatibility when BracketMode=ticks.
+            // BracketMode "atr" with StopAtr > 0 sizes from ATR; otherwise the fixed StopTicks and
+            // TargetTicks bracket applies.
             if (c.BracketMode == "atr" && c.StopAtr > 0)
             {
                 plan.HasAtm = true;
@@ -518,7 +518,7 @@ namespace TelteRio.Core
                 case PromptKind.CoolDown:
                     // Recomputed from the input, floored at zero, and a null entry time is counted
                     // as 0 seconds.
-                    double cdLeft = Math.Max(0, i.CooldownMinutes * 60 - (double)(i.SecondsSinceLastEntry ?? 0));
+                    double cdLeft = Math.Max(0, i.CooldownMinutes * 60 - (i.SecondsSinceLastEntry ?? 0));
                     return new[] {
                         string.Format("COOL-DOWN - NEXT SCALP {0:HH:mm:ss}", i.NowEt.AddSeconds(cdLeft)),
                         string.Format("Your rule: one scalp per {0:0} minutes on each account. {1}:{2:00} to go. Use it to read the next setup, not to chase this one.",
@@ -528,7 +528,7 @@ namespace TelteRio.Core
                         string.Format("STEP BACK - {0} WINS IN A ROW", i.WinStreak),
                         string.Format("Protect the run. {0}. Fresh look in {1:0} min, or size down.",
                             char.ToUpper(c.StreakNote[0]) + c.StreakNote.Substring(1),
-                            Math.Ceiling(Math.Max(0, c.StepBackMinutes - (double)(i.MinutesSinceExit ?? 0)))) };
+                            Math.Ceiling(Math.Max(0, c.StepBackMinutes - (i.MinutesSinceExit ?? 0)))) };
                 case PromptKind.InPosition:
                     // Relies on AfterGates storing STOP or NOSTOP in Side.
                     return new[] {

@@ -17,7 +17,7 @@ namespace TelteRio.Core
         public bool RsiOn;
         public bool AdxOn;
         public double RsiMid = 50; // neutral line for recovery-from-extreme
-        public int RsiTimeframe = 1; // tf=1 -> reading1m line
+        public int RsiTimeframe = 1; // 1 -> the Rsi1m reading
         public string RsiMode = "pullback";
         public double AdxMin = 20;
     }

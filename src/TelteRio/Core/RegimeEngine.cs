@@ -156,7 +156,7 @@ namespace TelteRio.Core
             {
                 double ch = c - prevC, u = Math.Max(ch, 0), d = Math.Max(-ch, 0);
                 if (count <= AdxN) { avgUp += u / AdxN; avgDn += d / AdxN; }
-                else { avgUp = (avgUp * 13 + u) / 14; avgDn = (avgDn * 13 + d) / 14; }
+                else { avgUp = (avgUp * (AdxN - 1) + u) / AdxN; avgDn = (avgDn * (AdxN - 1) + d) / AdxN; }
             }
             // This RSI gives a real reading from the 15th bar: 14 changes have been averaged once
             // count reaches 14, before count is incremented below.
@@ -202,10 +202,10 @@ namespace TelteRio.Core
                     sumDmp = sumDmp - sumDmp / AdxN + dmp;
                     sumDmm = sumDmm - sumDmm / AdxN + dmm;
                 }
-                double pi = sumTr == 0 ? 0 : 100 * sumDmp / sumTr;
-                double mi = sumTr == 0 ? 0 : 100 * sumDmm / sumTr;
-                double sum = pi + mi;
-                double dx = sum == 0 ? 50 : 100 * Math.Abs(pi - mi) / sum;
+                double plusDi = sumTr == 0 ? 0 : 100 * sumDmp / sumTr;
+                double minusDi = sumTr == 0 ? 0 : 100 * sumDmm / sumTr;
+                double sum = plusDi + minusDi;
+                double dx = sum == 0 ? 50 : 100 * Math.Abs(plusDi - minusDi) / sum;
                 // When both directional indexes are 0, ADX is set straight back to 50 instead of
                 // being smoothed.
                 adx = sum == 0 ? 50 : ((AdxN - 1) * adx + dx) / AdxN;

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 
 namespace TelteRio.Core
 {
-    // Rule levels and limits for R1-R10, MAX_ADDS_TO_LOSER, ADD_REQUIRES_STOP.
+    // Rule levels and limits for R1-R10, MaxAddsToLoser, AddRequiresStop.
     public class RuleConfig
     {
         public Dictionary<string, string> Levels = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)

@@ -83,7 +83,7 @@ namespace TelteRio.Core
             if (c.RegimeApplies && !c.RegimeStale)
             {
                 // && binds tighter than ||, so this reads as (long and ShortsOk) or (short and
-                // LongsOk). Flat and Unknown regimes never trigger R3.
+                // LongsOk). Flat and Warmup regimes never trigger R3.
                 if (c.IsLong && c.Regime == RegimeState.ShortsOk ||
                     !c.IsLong && c.Regime == RegimeState.LongsOk)
                     v.Add("R3", cfg.Level("R3"));

@@ -212,12 +212,12 @@ namespace NinjaTrader.NinjaScript.AddOns
 				BuildAccountBoxes();
 				Render();
 			}
-			string ex = exportResult;
-			if (ex != null)
+			string export = exportResult;
+			if (export != null)
 			{
 				exportResult = null;
-				if (ex.StartsWith("!", StringComparison.Ordinal)) { status.Text = "Export failed: " + ex.Substring(1); savedPath.Visibility = Visibility.Collapsed; }
-				else { status.Text = "Saved. Open this file in any browser, or send it:"; savedPath.Text = ex; savedPath.Visibility = Visibility.Visible; }
+				if (export.StartsWith("!", StringComparison.Ordinal)) { status.Text = "Export failed: " + export.Substring(1); savedPath.Visibility = Visibility.Collapsed; }
+				else { status.Text = "Saved. Open this file in any browser, or send it:"; savedPath.Text = export; savedPath.Visibility = Visibility.Visible; }
 			}
 		}
 
