@@ -177,13 +177,13 @@ namespace NinjaTrader.NinjaScript.AddOns
             accountBox.SelectionChanged += OnAccountPicked;
             acctPanel.Children.Add(accountBox);
             var buttons = new StackPanel { Orientation = Orientation.Horizontal };
-            var recBtn = new Button { Content = "Report", FontSize = 12,
+            var reportBtn = new Button { Content = "Report", FontSize = 12,
                 Padding = new Thickness(12, 2, 12, 2), Margin = new Thickness(0, 0, 10, 0),
                 ToolTip = "Coach report from your trade logs, any date range" };
             // The report needs a running coach with a data folder. OpenReport shows the failure in
             // the bracket bar's message.
-            recBtn.Click += (o, ev) => OpenReport();
-            buttons.Children.Add(recBtn);
+            reportBtn.Click += (o, ev) => OpenReport();
+            buttons.Children.Add(reportBtn);
             var restartBtn = new Button { Content = "Restart", FontSize = 12,
                 Padding = new Thickness(12, 2, 12, 2), Margin = new Thickness(0, 0, 10, 0),
                 ToolTip = "Reload config.json, rebuild the 5m regime and today's timers from the logs, re-check accounts. No recompile needed." };
@@ -640,7 +640,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             if (!Num(targetBox.Text, out double target))
             { limitsMsg.Foreground = Red; limitsMsg.Text = "Day target: enter a number (0 = off)"; return; }
             // Signs are dropped, so '-500' and '500' both give a 500 loss limit.
-            double l = Math.Abs(loss), b = Math.Abs(target);
+            double lossLimit = Math.Abs(loss), dayTarget = Math.Abs(target);
             string pick = limitAcct.SelectedItem as string;
             // null tells each coach setter to apply to every account.
             string acct = (pick == null || pick == AllAccounts) ? null : pick;
@@ -659,7 +659,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     "Turn ON enforce mode for " + (acct ?? "ALL accounts") + "?\n\n" +
                     "While locked (SIT OUT, BANKED, STEP BACK, COOL-DOWN) the coach will " +
                     "CANCEL new entry orders and FLATTEN an entry that slips through.\n" +
-                    "At -$" + l.ToString("0") + " for the day (realized + open) it will FLATTEN " +
+                    "At -$" + lossLimit.ToString("0") + " for the day (realized + open) it will FLATTEN " +
                     "and lock the account until 18:00 ET.\n\n" +
                     "Stops and targets are never cancelled. Test it on Sim or Playback first.",
                     "Dragon Trade Coach - enforce mode", MessageBoxButton.YesNo,
@@ -667,7 +667,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             { enforceBox.IsChecked = false; limitsMsg.Foreground = Dim; limitsMsg.Text = "Enforce mode not changed"; return; }
             // Limits are saved first. Enforce, then flatten-at-target, follow only while no error
             // has come back, so the first failure stops the later calls.
-            string err = coach.SetDayLimits(acct, l, b);
+            string err = coach.SetDayLimits(acct, lossLimit, dayTarget);
             if (err == null && enforceChanges)
                 err = coach.SetEnforce(acct, wantEnforce);
             bool wantTargetFlat = targetFlatBox.IsChecked == true;
@@ -677,8 +677,8 @@ namespace NinjaTrader.NinjaScript.AddOns
             // Shows the typed numbers back; e.g. 500 and 1000 for all accounts with both boxes
             // ticked gives 'Saved for all accounts: -$500 loss, +$1000 target, ENFORCED + flatten
             // at target'.
-            limitsMsg.Text = err ?? (string.Format("Saved for {0}: -${1:0} loss, +${3:0} target{4}",
-                acct ?? "all accounts", l, 0, b,
+            limitsMsg.Text = err ?? (string.Format("Saved for {0}: -${1:0} loss, +${2:0} target{3}",
+                acct ?? "all accounts", lossLimit, dayTarget,
                 wantEnforce ? ", ENFORCED" + (wantTargetFlat ? " + flatten at target" : "")
                     : (wantTargetFlat ? " (flatten at target needs Enforce)" : "")));
             // Refreshes at once so the accounts card shows the new limits and ENF markers.
@@ -905,11 +905,11 @@ namespace NinjaTrader.NinjaScript.AddOns
             // Fixed 400-pixel wide canvas. Distances beyond ±1.25 ATR are drawn at the ends.
             var c = new Canvas { Width = 400, Height = 56 };
             // Zone, deep and chase widths come from the snapshot in ATR units.
-            double aw = s.ZoneAtr, cw = s.ChaseAtr, dw = s.DeepAtr;
+            double zw = s.ZoneAtr, cw = s.ChaseAtr, dw = s.DeepAtr;
             // Segment boundaries mirrored around zero between the ±1.25 ends. Sorting keeps them
             // in order, e.g. zone 0.25, deep 0.5 and chase 0.75 give -1.25, -0.75, -0.5, -0.25,
             // 0.25, 0.5, 0.75, 1.25.
-            var marks = new List<double> { -1.25, -cw, -dw, -aw, aw, dw, cw, 1.25 };
+            var marks = new List<double> { -1.25, -cw, -dw, -zw, zw, dw, cw, 1.25 };
             marks.Sort();
             // Maps an ATR distance to canvas x: it clamps to ±1.25, then scales so -1.25 is 0, 0
             // is 200 and +1.25 is 400; e.g. 0.5 gives 280.
@@ -932,7 +932,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             }
             // Labels at the chase and zone marks and at EMA9, each with its price, EMA9 plus mark
             // times ATR. For example EMA9 20000, ATR 10 and mark 0.5 show '+0.50' over 20005.00.
-            foreach (double m in new[] { -cw, -aw, 0.0, aw, cw })
+            foreach (double m in new[] { -cw, -zw, 0.0, zw, cw })
             {
                 string lab = m == 0 ? "EMA9" : (m > 0 ? "+" : "") + m.ToString("0.00");
                 var t = new TextBlock
@@ -973,7 +973,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         // Segment color by distance, per the current side.
         private static Brush SegColor(double x, CoachSnapshot s)
         {
-            double aw = s.ZoneAtr, cw = s.ChaseAtr, dw = s.DeepAtr;
+            double zw = s.ZoneAtr, cw = s.ChaseAtr, dw = s.DeepAtr;
             // Stale data greys out the whole gauge.
             if (s.Stale) return Gray;
             // Counter-trend turn: colored by distance alone, green within the zone, amber up to
@@ -981,7 +981,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             if (s.Turning && s.TurningCounter)
             {
                 double d = Math.Abs(x);
-                return d <= aw ? Green : d <= cw ? Amber : Red;
+                return d <= zw ? Green : d <= cw ? Amber : Red;
             }
             // While a flip is in progress only the turn-back side is colored as a trade.
             if (s.Turning)
@@ -990,20 +990,20 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // within the zone, amber to the chase mark and red beyond. Any other prompt uses
                 // the mirrored long form.
                 if (s.Prompt != null && s.Prompt.Side == "SHORT")
-                    return x > 0 ? Amber : (x >= -aw ? Green : (x >= -cw ? Amber : Red));
-                return x < 0 ? Amber : (x <= aw ? Green : (x <= cw ? Amber : Red));
+                    return x > 0 ? Amber : (x >= -zw ? Green : (x >= -cw ? Amber : Red));
+                return x < 0 ? Amber : (x <= zw ? Green : (x <= cw ? Amber : Red));
             }
             // Longs allowed: below -deep is amber for a deep pullback, up to +zone green, up to
             // +chase amber, red beyond. For example, with zone 0.25, deep 0.5 and chase 0.75, x =
             // 0.6 is amber.
             if (s.Regime == TelteRio.Core.RegimeState.LongsOk)
-                return x < -dw ? Amber : (x <= aw ? Green : (x <= cw ? Amber : Red));
+                return x < -dw ? Amber : (x <= zw ? Green : (x <= cw ? Amber : Red));
             // Shorts allowed: the mirror of the long rule around EMA9.
             if (s.Regime == TelteRio.Core.RegimeState.ShortsOk)
-                return x > dw ? Amber : (x >= -aw ? Green : (x >= -cw ? Amber : Red));
+                return x > dw ? Amber : (x >= -zw ? Green : (x >= -cw ? Amber : Red));
             // No regime: symmetric by distance, the same as the counter-trend case.
             double absx = Math.Abs(x);
-            return absx <= aw ? Green : (absx <= cw ? Amber : Red);
+            return absx <= zw ? Green : (absx <= cw ? Amber : Red);
         }
 
         private Border PlanCard(CoachSnapshot s)
@@ -1042,10 +1042,10 @@ namespace NinjaTrader.NinjaScript.AddOns
                     ? "No plan - sitting out." : "No plan right now.", 15, Dim, false, 0, 8, 0, 0));
                 return CardBox(p);
             }
-            var head2 = new StackPanel { Orientation = Orientation.Horizontal };
-            head2.Children.Add(Lbl("PLAN", 12, Dim, true, 0, 0, 10, 0));
-            head2.Children.Add(Pill(plan.Side, plan.Side == "LONG" ? Green : Red, plan.Side == "LONG" ? Black : Txt, 13));
-            p.Children.Add(head2);
+            var planHead = new StackPanel { Orientation = Orientation.Horizontal };
+            planHead.Children.Add(Lbl("PLAN", 12, Dim, true, 0, 0, 10, 0));
+            planHead.Children.Add(Pill(plan.Side, plan.Side == "LONG" ? Green : Red, plan.Side == "LONG" ? Black : Txt, 13));
+            p.Children.Add(planHead);
             // The reason line turns amber and bold while the plan is turning.
             p.Children.Add(Lbl(plan.Why, 12, plan.Turning ? Amber : Dim, plan.Turning, 0, 4, 0, 8));
 
@@ -1196,15 +1196,15 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // Tag colors: OK green, NOT CONNECTED gray, BANKED and STEP BACK amber, everything
                 // else red. The LOCK forms of banked, step back and cool-down are then switched to
                 // amber.
-                Brush tb = a.Tag == "OK" ? Green : (a.Tag == "NOT CONNECTED" ? Gray
+                Brush tagBrush = a.Tag == "OK" ? Green : (a.Tag == "NOT CONNECTED" ? Gray
                     : (a.Tag == "BANKED" || a.Tag == "STEP BACK" ? Amber : Red));
-                if (a.Tag == "LOCK: BANKED" || a.Tag == "LOCK: STEP BACK" || a.Tag == "LOCK: COOL-DOWN") tb = Amber;
-                var tagb = Pill(a.Tag, tb, a.Tag == "OK" || a.Tag == "BANKED" || a.Tag == "STEP BACK" ? Black : Txt, 11);
-                tagb.Width = 140;
+                if (a.Tag == "LOCK: BANKED" || a.Tag == "LOCK: STEP BACK" || a.Tag == "LOCK: COOL-DOWN") tagBrush = Amber;
+                var tagPill = Pill(a.Tag, tagBrush, a.Tag == "OK" || a.Tag == "BANKED" || a.Tag == "STEP BACK" ? Black : Txt, 11);
+                tagPill.Width = 140;
                 // Amber fills always get black text, overriding the light text picked for the LOCK
                 // tags.
-                if (tb == Amber) ((TextBlock)tagb.Child).Foreground = Black;
-                rowp.Children.Add(tagb);
+                if (tagBrush == Amber) ((TextBlock)tagPill.Child).Foreground = Black;
+                rowp.Children.Add(tagPill);
                 rowp.Children.Add(new TextBlock { Text = a.Stats, Width = 230, FontFamily = Mono, FontSize = 12, Foreground = Dim, Margin = new Thickness(10, 0, 0, 0) });
                 rowp.Children.Add(new TextBlock { Text = a.Position, FontFamily = Mono, FontSize = 12, Foreground = Txt, Margin = new Thickness(6, 0, 0, 0) });
                 var rowb = new Border { Child = rowp, Padding = new Thickness(6, 4, 6, 4),
