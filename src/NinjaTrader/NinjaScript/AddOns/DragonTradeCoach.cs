@@ -767,7 +767,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 			if (w.Day.LastLossExitEt.HasValue) i.SecsSinceLoss = (now - w.Day.LastLossExitEt.Value).TotalSeconds;
 			if (w.Day.LastExitEt.HasValue) i.MinutesSinceExit = (now - w.Day.LastExitEt.Value).TotalMinutes;
 			if (w.LastEntryEt.HasValue) i.SecondsSinceLastEntry = (now - w.LastEntryEt.Value).TotalSeconds;
-			OpenTrade t = Position(w);
+			OpenTrade t = ShownPosition(w);
 			if (t != null)
 			{
 				i.PositionQty = t.Qty;
@@ -780,7 +780,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 		}
 
 		// The position the coach shows: the regime instrument's first, else any own position.
-		private OpenTrade Position(Watched w)
+		private OpenTrade ShownPosition(Watched w)
 		{
 			var own = w.Positions.Values.Where(t => t.Source != "copier").ToList();
 			return own.FirstOrDefault(t => t.Instrument == regimeInstrument) ?? own.FirstOrDefault();
@@ -836,7 +836,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 
 				foreach (Watched w in watched)
 				{
-					OpenTrade t = Position(w);
+					OpenTrade t = ShownPosition(w);
 					s.Accounts.Add(new AccountRow
 					{
 						Name = w.Config.Name, Group = w.Config.Group, DayPnl = DayPnl(w), Limit = w.Config.DailyLoss, Banking = w.Config.Banking,
@@ -848,7 +848,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				s.ActiveAccount = active != null ? active.Config.Name : "";
 				s.ActiveFromUi = activeFromUi;
 
-				OpenTrade p = active != null ? Position(active) : null;
+				OpenTrade p = active != null ? ShownPosition(active) : null;
 				if (p != null)
 				{
 					int sd = Math.Sign(p.Qty);
@@ -896,11 +896,11 @@ namespace NinjaTrader.NinjaScript.AddOns
 				var loss = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
 				var bank = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
 				foreach (AccountConfig a in Enumerable.Reverse(config.Accounts)) { loss[CoachConfig.Norm(a.Name)] = a.DailyLoss; bank[CoachConfig.Norm(a.Name)] = a.Banking; }
-				double l0 = new AccountConfig().DailyLoss, b0 = new AccountConfig().Banking;
+				double defaultLoss = new AccountConfig().DailyLoss, defaultBanking = new AccountConfig().Banking;
 				return new ReportSettings
 				{
-					DailyLossFor = a => { double v; return loss.TryGetValue(CoachConfig.Norm(a), out v) ? v : l0; },
-					BankingFor = a => { double v; return bank.TryGetValue(CoachConfig.Norm(a), out v) ? v : b0; },
+					DailyLossFor = a => { double v; return loss.TryGetValue(CoachConfig.Norm(a), out v) ? v : defaultLoss; },
+					BankingFor = a => { double v; return bank.TryGetValue(CoachConfig.Norm(a), out v) ? v : defaultBanking; },
 					CooldownMinutes = config.Rules.ScalpCooldownMinutes, SitOutSeconds = config.Prompts.SitOutAfterLossSec,
 					ZoneAtr = config.Prompts.ExtendedAtr, ChaseAtr = config.Prompts.ChaseAtr, StepBackStreak = config.Prompts.StepBackStreak
 				};

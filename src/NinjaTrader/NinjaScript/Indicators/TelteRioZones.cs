@@ -72,7 +72,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 StatusPosition  = TextPosition.BottomLeft;
                 ShowStatusBox   = true;
 
-                ZoneAtr         = 0.25;     // must match zoneAtr in config.json
+                ZoneAtr         = 0.25;     // must match extendedAtr in config.json
                 ChaseAtr        = 0.75;     // must match chaseAtr in config.json
                 ShowChaseLines  = true;
                 HideOffSide     = true;     // SHORTS_OK hides the long lines; LONGS_OK hides the short lines
@@ -172,14 +172,14 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (CurrentBars[1] < need) return;
 
             // Own calculation - also the fallback when the coach is offline.
-            double ePrev = ema9[idx], fPrev = ema21[idx];
+            double ema9Value = ema9[idx], ema21Value = ema21[idx];
             double a     = atr[idx];
             // Regime rule: ADX above its value three bars earlier, EMA9 moving the same way over
             // those bars, and EMA9 on that side of EMA21; when ADX is not rising both flags are
             // false, the flat case.
             bool adxRising = adx[idx] > adx[idx + 3];
-            bool longOk  = adxRising && ema9[idx] > ema9[idx + 3] && ePrev > fPrev;
-            bool shortOk = adxRising && ema9[idx] < ema9[idx + 3] && ePrev < fPrev;
+            bool longOk  = adxRising && ema9[idx] > ema9[idx + 3] && ema9Value > ema21Value;
+            bool shortOk = adxRising && ema9[idx] < ema9[idx + 3] && ema9Value < ema21Value;
 
             // The coach is the source of truth live, so the chart can never disagree with it: same 5m bars (template set to
             // match tradingHours), same regime, same EMA9, same zone width. History always uses this indicator's own copy.
@@ -194,7 +194,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             bool mirror = coachView != null && coachView.Ok && !coachView.Stale && SameInstrument(coachView.Instrument) && coachView.Atr > 0;
             if (mirror)
             {
-                ePrev     = coachView.Ema9;
+                ema9Value     = coachView.Ema9;
                 a         = coachView.Atr;
                 zAtr      = coachView.ZoneAtr;
                 cAtr      = coachView.ChaseAtr;
@@ -217,21 +217,21 @@ namespace NinjaTrader.NinjaScript.Indicators
             // HideOffSide off both always show.
             bool wantShort = !HideOffSide || (side.Length > 0 ? side == "SHORT" : !longOk);
 
-            Values[0][0] = ePrev;
+            Values[0][0] = ema9Value;
             PlotBrushes[0][0] = edgeClr;
             // Slots 1 to 6 are blanked first because the same bar is recalculated on every price
             // change, and a side hidden now must lose the value it was given earlier.
-            for (int i = 1; i < 7; i++) Values[i].Reset();
-            if (wantLong)  Values[1][0] = ePrev + edge;
-            if (wantShort) Values[2][0] = ePrev - edge;
+            for (int i = 1; i < Values.Length; i++) Values[i].Reset();
+            if (wantLong)  Values[1][0] = ema9Value + edge;
+            if (wantShort) Values[2][0] = ema9Value - edge;
 
             // Beyond-zone lines match the coach's: long chase reads above EMA9, short chase below.
-            if (ShowChaseLines && wantLong)  Values[3][0] = ePrev + chase;
-            if (ShowChaseLines && wantShort) Values[4][0] = ePrev - chase;
+            if (ShowChaseLines && wantLong)  Values[3][0] = ema9Value + chase;
+            if (ShowChaseLines && wantShort) Values[4][0] = ema9Value - chase;
 
             // ATR band - redundant with the coach, keep off unless you want a second reference.
-            if (ShowAtrBand && wantLong)  Values[5][0] = ePrev + AtrBand * a;
-            if (ShowAtrBand && wantShort) Values[6][0] = ePrev - AtrBand * a;
+            if (ShowAtrBand && wantLong)  Values[5][0] = ema9Value + AtrBand * a;
+            if (ShowAtrBand && wantShort) Values[6][0] = ema9Value - AtrBand * a;
 
             // z is the mirrored view or null, raw is the coach view even when it failed the mirror
             // tests, and the stop multiple is the coach's only while mirroring.
