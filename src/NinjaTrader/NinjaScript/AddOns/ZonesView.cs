@@ -17,7 +17,7 @@ using TelteRio.Core;
 namespace NinjaTrader.NinjaScript.AddOns
 {
     /// <summary>
-    /// Plain value type holding a snapshot of coach state for the zones display.
+    /// Plain data holder with a snapshot of coach state for the zones display.
     /// </summary>
     public class ZonesView
     {
